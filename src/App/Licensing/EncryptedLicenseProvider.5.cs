@@ -1,0 +1,697 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using App.Resources;
+
+namespace App.Licensing
+{
+	internal partial class EncryptedLicenseProvider : LicenseProvider
+	{
+		internal partial class ResourceDecryptor
+		{
+			/// <summary>
+			/// NoInlining keeps this method as a separate call frame.
+			/// </summary>
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			internal static bool ValidateLicense(byte[] e)
+			{
+				int num;
+				MemoryStream memoryStream;
+				BinaryReader binaryReader;
+				byte[] array;
+				byte[] bytes2;
+				SymmetricAlgorithm symmetricAlgorithm;
+				ICryptoTransform transform;
+				MemoryStream stream;
+				CryptoStream stream2;
+				byte[] array4;
+				try
+				{
+					try
+					{
+						// The key is built only once and kept in bmw for later calls. Any failure
+						// here is swallowed by the inner catch, which can leave bmw null or partly
+						// filled. Verification still runs with it, and a throw there yields false.
+						if (bmw == null)
+						{
+							using (BinaryReader binaryReader2 = new BinaryReader(typeof(ResourceDecryptor).Assembly.GetManifestResourceStream(ResourceStringDecoder.baj(4380))))
+							{
+								binaryReader2.BaseStream.Position = 0L;
+								byte[] bytes = binaryReader2.ReadBytes((int)binaryReader2.BaseStream.Length);
+								byte[] key = new byte[32]; // placeholder key
+								byte[] rgbIV = new byte[16]; // placeholder IV
+								symmetricAlgorithm = ResourceStringDecoder.baf();
+								symmetricAlgorithm.Mode = CipherMode.CBC;
+								transform = symmetricAlgorithm.CreateDecryptor(key, rgbIV);
+								stream = new MemoryStream();
+								stream2 = new CryptoStream(stream, transform, CryptoStreamMode.Write);
+								stream2.Write(bytes, 0, bytes.Length);
+								// FlushFinalBlock processes the last block and removes CBC
+								// padding. Without it, ToArray would miss the tail of the
+								// plaintext.
+								stream2.FlushFinalBlock();
+								array4 = stream.ToArray();
+								stream.Close();
+								stream2.Close();
+								binaryReader2.Close();
+							}
+							bmw = new KeyHolder(1024);
+							num = 0;
+							// bmy advances num through array4, so the read order fixes which
+							// number goes to which field. Reordering these lines reassigns every
+							// field after the change.
+							bmw.KOEIJIBABDJJLLBNJBCDEMLFOMNGBJDFMAMC = new BigNumber(bmy(ref num, array4));
+							bmw.HGIALNIAEOHIFAHHMDNOJPOFJEPFNKNEIEGO = new BigNumber(bmy(ref num, array4));
+							// The six extra numbers are read only when at least two bytes remain
+							// after the first two. This allows a key resource that holds just the
+							// first pair.
+							if (num < array4.Length - 1)
+							{
+								bmw.AANGLIAFKJDPMHPFACCOPKKGKKKNCPIDNKBH = new BigNumber(bmy(ref num, array4));
+								bmw.AKGFEJDJDLFNMLCIGHCEHPLAJLOAOEAAPHHP = new BigNumber(bmy(ref num, array4));
+								bmw.DCCCAPKNOEGMHJKKENGPHAJDBOGJNIGDBGHO = new BigNumber(bmy(ref num, array4));
+								bmw.FNAKIAFBBJEIDCMHJFKFGOOCJLAPBJNIGKKA = new BigNumber(bmy(ref num, array4));
+								bmw.CFGMFAFHALFOGOLGBNKIJAADNHMDLNFOJKMJ = new BigNumber(bmy(ref num, array4));
+								bmw.GKMNIOHIKHNIDNFMMAFDIMNGDMDOENPGJMEE = new BigNumber(bmy(ref num, array4));
+							}
+						}
+					}
+					catch
+					{
+					}
+					// This check comes after key loading, so a null blob still leaves the key
+					// cached for the next call.
+					if (e == null)
+					{
+						return false;
+					}
+					memoryStream = new MemoryStream(e);
+					binaryReader = new BinaryReader(memoryStream);
+					memoryStream.Position = 0L;
+					array = binaryReader.ReadBytes(binaryReader.ReadInt32());
+					// The blob is a 4-byte Int32 length N, then N signature bytes, then the
+					// payload. For example, with a 300-byte blob and N = 128, the payload is 300 -
+					// 4 - 128 = 168 bytes. A negative or oversized N throws, and the outer catch
+					// turns that into false.
+					bytes2 = binaryReader.ReadBytes((int)(memoryStream.Length - 4 - array.Length));
+					binaryReader.Close();
+					if (EncryptedLicenseProvider.VerifySignature(bmw, bytes2, array))
+					{
+						return true;
+					}
+					return false;
+				}
+				catch
+				{
+					return false;
+				}
+			}
+
+			/// <summary>
+			/// Splits the blob in the same layout as ValidateLicense and reads only the payload. No
+			/// signature check happens here. Returns false on any exception, and settings assigned
+			/// before the throw stay assigned.
+			/// </summary>
+			internal bool ParseLicenseData(byte[] e)
+			{
+				try
+				{
+					MemoryStream input = new MemoryStream(e);
+					BinaryReader binaryReader = new BinaryReader(input);
+					input.Position = 0L;
+					byte[] array = binaryReader.ReadBytes(binaryReader.ReadInt32());
+					byte[] array2 = binaryReader.ReadBytes((int)(input.Length - 4 - array.Length));
+					binaryReader.Close();
+					// The payload is UTF-16LE text of the form key|value|key|value.
+					string text = Encoding.Unicode.GetString(array2, 0, array2.Length);
+					// Only these two collections are reset. Scalar settings whose key is missing
+					// from this payload keep the values from an earlier parse.
+					bkb.Clear();
+					bmv.Clear();
+					// Keys sit at even indexes and values at odd ones. The count is rounded down,
+					// so a trailing key without a value is ignored: "a|1|b" splits into 3 parts,
+					// which gives 1 pair.
+					for (int i = 0; i < text.Split(new char[1] { '|' }).Length / 2; i++)
+					{
+						string text2;
+						if ((text2 = text.Split(new char[1] { '|' })[i * 2]) == null)
+						{
+							continue;
+						}
+						// The name-to-case table is built lazily on first use and then shared by
+						// all later parses. Each name maps to a fixed case number, so adding a
+						// name needs both a table entry and a switch case.
+						if (KeyIndexTable.bnn == null)
+						{
+							KeyIndexTable.bnn = new Dictionary<string, int>(72)
+							{
+								{
+									ResourceStringDecoder.baj(4384),
+									0
+								},
+								{
+									ResourceStringDecoder.baj(4388),
+									1
+								},
+								{
+									ResourceStringDecoder.baj(4392),
+									2
+								},
+								{
+									ResourceStringDecoder.baj(4396),
+									3
+								},
+								{
+									ResourceStringDecoder.baj(4400),
+									4
+								},
+								{
+									ResourceStringDecoder.baj(4404),
+									5
+								},
+								{
+									ResourceStringDecoder.baj(4408),
+									6
+								},
+								{
+									ResourceStringDecoder.baj(4412),
+									7
+								},
+								{
+									ResourceStringDecoder.baj(4416),
+									8
+								},
+								{
+									ResourceStringDecoder.baj(4420),
+									9
+								},
+								{
+									ResourceStringDecoder.baj(4424),
+									10
+								},
+								{
+									ResourceStringDecoder.baj(4428),
+									11
+								},
+								{
+									ResourceStringDecoder.baj(4432),
+									12
+								},
+								{
+									ResourceStringDecoder.baj(4436),
+									13
+								},
+								{
+									ResourceStringDecoder.baj(4440),
+									14
+								},
+								{
+									ResourceStringDecoder.baj(4444),
+									15
+								},
+								{
+									ResourceStringDecoder.baj(4448),
+									16
+								},
+								{
+									ResourceStringDecoder.baj(4452),
+									17
+								},
+								{
+									ResourceStringDecoder.baj(4456),
+									18
+								},
+								{
+									ResourceStringDecoder.baj(4460),
+									19
+								},
+								{
+									ResourceStringDecoder.baj(4464),
+									20
+								},
+								{
+									ResourceStringDecoder.baj(4468),
+									21
+								},
+								{
+									ResourceStringDecoder.baj(4472),
+									22
+								},
+								{
+									ResourceStringDecoder.baj(4476),
+									23
+								},
+								{
+									ResourceStringDecoder.baj(4480),
+									24
+								},
+								{
+									ResourceStringDecoder.baj(4484),
+									25
+								},
+								{
+									ResourceStringDecoder.baj(4488),
+									26
+								},
+								{
+									ResourceStringDecoder.baj(4492),
+									27
+								},
+								{
+									ResourceStringDecoder.baj(4496),
+									28
+								},
+								{
+									ResourceStringDecoder.baj(4500),
+									29
+								},
+								{
+									ResourceStringDecoder.baj(4504),
+									30
+								},
+								{
+									ResourceStringDecoder.baj(4508),
+									31
+								},
+								{
+									ResourceStringDecoder.baj(4512),
+									32
+								},
+								{
+									ResourceStringDecoder.baj(4516),
+									33
+								},
+								{
+									ResourceStringDecoder.baj(4520),
+									34
+								},
+								{
+									ResourceStringDecoder.baj(4524),
+									35
+								},
+								{
+									ResourceStringDecoder.baj(4528),
+									36
+								},
+								{
+									ResourceStringDecoder.baj(4532),
+									37
+								},
+								{
+									ResourceStringDecoder.baj(4536),
+									38
+								},
+								{
+									ResourceStringDecoder.baj(4540),
+									39
+								},
+								{
+									ResourceStringDecoder.baj(4544),
+									40
+								},
+								{
+									ResourceStringDecoder.baj(4548),
+									41
+								},
+								{
+									ResourceStringDecoder.baj(4552),
+									42
+								},
+								{
+									ResourceStringDecoder.baj(4556),
+									43
+								},
+								{
+									ResourceStringDecoder.baj(4560),
+									44
+								},
+								{
+									ResourceStringDecoder.baj(4564),
+									45
+								},
+								{
+									ResourceStringDecoder.baj(4568),
+									46
+								},
+								{
+									ResourceStringDecoder.baj(4572),
+									47
+								},
+								{
+									ResourceStringDecoder.baj(4576),
+									48
+								},
+								{
+									ResourceStringDecoder.baj(4580),
+									49
+								},
+								{
+									ResourceStringDecoder.baj(4584),
+									50
+								},
+								{
+									ResourceStringDecoder.baj(4588),
+									51
+								},
+								{
+									ResourceStringDecoder.baj(4592),
+									52
+								},
+								{
+									ResourceStringDecoder.baj(4596),
+									53
+								},
+								{
+									ResourceStringDecoder.baj(4600),
+									54
+								},
+								{
+									ResourceStringDecoder.baj(4604),
+									55
+								},
+								{
+									ResourceStringDecoder.baj(4608),
+									56
+								},
+								{
+									ResourceStringDecoder.baj(4612),
+									57
+								},
+								{
+									ResourceStringDecoder.baj(4616),
+									58
+								},
+								{
+									ResourceStringDecoder.baj(4620),
+									59
+								},
+								{
+									ResourceStringDecoder.baj(4624),
+									60
+								},
+								{
+									ResourceStringDecoder.baj(4628),
+									61
+								},
+								{
+									ResourceStringDecoder.baj(4632),
+									62
+								},
+								{
+									ResourceStringDecoder.baj(4636),
+									63
+								},
+								{
+									ResourceStringDecoder.baj(4640),
+									64
+								},
+								{
+									ResourceStringDecoder.baj(4644),
+									65
+								},
+								{
+									ResourceStringDecoder.baj(4648),
+									66
+								},
+								{
+									ResourceStringDecoder.baj(4652),
+									67
+								},
+								{
+									ResourceStringDecoder.baj(4656),
+									68
+								},
+								{
+									ResourceStringDecoder.baj(4660),
+									69
+								},
+								{
+									ResourceStringDecoder.baj(4664),
+									70
+								},
+								{
+									ResourceStringDecoder.baj(4668),
+									71
+								}
+							};
+						}
+						// Unknown names are skipped, so newer licenses with extra keys still
+						// parse.
+						if (!KeyIndexTable.bnn.TryGetValue(text2, out var value))
+						{
+							continue;
+						}
+						// Each case picks a converter by the setting's type: bnb, bnc, bnd or bne.
+						// If a name repeats in the payload, the last occurrence wins.
+						switch (value)
+						{
+						case 0:
+							bkf = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 1:
+							bkg = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 2:
+							bkh = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 3:
+							bki = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 4:
+							bkj = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 5:
+							bkc = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 6:
+							bkd = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 7:
+							bke = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 8:
+							bkk = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 9:
+							bkl = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 10:
+							bkm = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 11:
+							bko = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 12:
+							bkp = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 13:
+							bkq = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 14:
+							bkr = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 15:
+							bks = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 16:
+							bkn = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 17:
+							bkt = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 18:
+							bku = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 19:
+							bkv = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 20:
+							bkw = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 21:
+							bkx = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 22:
+							bky = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 23:
+							bkz = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 24:
+							bla = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 25:
+							blb = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 26:
+							blc = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 27:
+							bld = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 28:
+							ble = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 29:
+							blf = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 30:
+							blg = bne(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 31:
+							blh = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 32:
+							bli = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 33:
+							blj = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 34:
+							blk = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 35:
+							bll = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 36:
+							blm = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 37:
+							bln = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 38:
+							blo = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 39:
+							blp = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 40:
+							blq = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 41:
+							blr = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 42:
+							bls = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 43:
+							blt = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 44:
+							blu = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 45:
+							blv = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 46:
+							blw = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 47:
+							blx = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 48:
+							blz = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 49:
+							bma = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 50:
+							bmb = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 51:
+							bmc = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 52:
+							bmd = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 53:
+							bmf = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 54:
+							bme = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 55:
+							bly = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 56:
+							bmg = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 57:
+							bmh = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 58:
+							bmi = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 59:
+							bmj = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 60:
+							bmk = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 61:
+							bml = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 62:
+							bmn = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 63:
+							bmo = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 64:
+							bmp = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 65:
+							bmq = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 66:
+							bmm = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 67:
+							bmr = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 68:
+							bms = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 69:
+							bmt = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 70:
+							bmu = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							continue;
+						case 71:
+						{
+							// The value holds its own pipe-separated pairs once bnd has converted
+							// it. They are split again and added to bmv after the same
+							// substitution on both key and value. An unpaired trailing item is
+							// dropped.
+							string[] array3 = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]).Split(new char[1] { '|' });
+							for (int j = 0; j < array3.Length / 2; j++)
+							{
+								bmv.Add(array3[j * 2].Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292)), array3[j * 2 + 1].Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292)));
+							}
+							continue;
+						}
+						default:
+							continue;
+						}
+					}
+					// This runs after the loop, so blp is forced off whenever any of these flags
+					// is set, whatever order the keys appear in.
+					if (bld || blf || blh || blj || bll || bln)
+					{
+						blp = false;
+					}
+					return true;
+				}
+				catch
+				{
+					return false;
+				}
+			}
+		}
+	}
+}
