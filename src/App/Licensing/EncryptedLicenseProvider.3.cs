@@ -208,7 +208,7 @@ namespace App.Licensing {
     private static string GetMacAddress() {
       if (!macLoaded) {
         try {
-          string mac = bho();
+          string mac = GetAdapterMacAddress();
           if (mac.Length == 0) {
             mac = string.Empty;
             ManagementClass

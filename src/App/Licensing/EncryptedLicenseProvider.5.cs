@@ -33,10 +33,10 @@ namespace App.Licensing
 				{
 					try
 					{
-						// The key is built only once and kept in bmw for later calls. Any failure
-						// here is swallowed by the inner catch, which can leave bmw null or partly
+						// The key is built only once and kept in Validator for later calls. Any failure
+						// here is swallowed by the inner catch, which can leave Validator null or partly
 						// filled. Verification still runs with it, and a throw there yields false.
-						if (bmw == null)
+						if (Validator == null)
 						{
 							using (BinaryReader binaryReader2 = new BinaryReader(typeof(ResourceDecryptor).Assembly.GetManifestResourceStream(ResourceStringDecoder.baj(4380))))
 							{
@@ -59,24 +59,24 @@ namespace App.Licensing
 								stream2.Close();
 								binaryReader2.Close();
 							}
-							bmw = new KeyHolder(1024);
+							Validator = new KeyHolder(1024);
 							num = 0;
-							// bmy advances num through array4, so the read order fixes which
+							// ReadPrefixedBytes advances num through array4, so the read order fixes which
 							// number goes to which field. Reordering these lines reassigns every
 							// field after the change.
-							bmw.KOEIJIBABDJJLLBNJBCDEMLFOMNGBJDFMAMC = new BigNumber(bmy(ref num, array4));
-							bmw.HGIALNIAEOHIFAHHMDNOJPOFJEPFNKNEIEGO = new BigNumber(bmy(ref num, array4));
+							Validator.Modulus = new BigNumber(ReadPrefixedBytes(ref num, array4));
+							Validator.Exponent = new BigNumber(ReadPrefixedBytes(ref num, array4));
 							// The six extra numbers are read only when at least two bytes remain
 							// after the first two. This allows a key resource that holds just the
 							// first pair.
 							if (num < array4.Length - 1)
 							{
-								bmw.AANGLIAFKJDPMHPFACCOPKKGKKKNCPIDNKBH = new BigNumber(bmy(ref num, array4));
-								bmw.AKGFEJDJDLFNMLCIGHCEHPLAJLOAOEAAPHHP = new BigNumber(bmy(ref num, array4));
-								bmw.DCCCAPKNOEGMHJKKENGPHAJDBOGJNIGDBGHO = new BigNumber(bmy(ref num, array4));
-								bmw.FNAKIAFBBJEIDCMHJFKFGOOCJLAPBJNIGKKA = new BigNumber(bmy(ref num, array4));
-								bmw.CFGMFAFHALFOGOLGBNKIJAADNHMDLNFOJKMJ = new BigNumber(bmy(ref num, array4));
-								bmw.GKMNIOHIKHNIDNFMMAFDIMNGDMDOENPGJMEE = new BigNumber(bmy(ref num, array4));
+								Validator.PrimeP = new BigNumber(ReadPrefixedBytes(ref num, array4));
+								Validator.PrimeQ = new BigNumber(ReadPrefixedBytes(ref num, array4));
+								Validator.ExponentP = new BigNumber(ReadPrefixedBytes(ref num, array4));
+								Validator.ExponentQ = new BigNumber(ReadPrefixedBytes(ref num, array4));
+								Validator.CrtCoefficient = new BigNumber(ReadPrefixedBytes(ref num, array4));
+								Validator.PrivateExponent = new BigNumber(ReadPrefixedBytes(ref num, array4));
 							}
 						}
 					}
@@ -99,7 +99,7 @@ namespace App.Licensing
 					// turns that into false.
 					bytes2 = binaryReader.ReadBytes((int)(memoryStream.Length - 4 - array.Length));
 					binaryReader.Close();
-					if (EncryptedLicenseProvider.VerifySignature(bmw, bytes2, array))
+					if (EncryptedLicenseProvider.VerifySignature(Validator, bytes2, array))
 					{
 						return true;
 					}
@@ -130,8 +130,8 @@ namespace App.Licensing
 					string text = Encoding.Unicode.GetString(array2, 0, array2.Length);
 					// Only these two collections are reset. Scalar settings whose key is missing
 					// from this payload keep the values from an earlier parse.
-					bkb.Clear();
-					bmv.Clear();
+					Errors.Clear();
+					Properties.Clear();
 					// Keys sit at even indexes and values at odd ones. The count is rounded down,
 					// so a trailing key without a value is ignored: "a|1|b" splits into 3 parts,
 					// which gives 1 pair.
@@ -445,233 +445,233 @@ namespace App.Licensing
 						{
 							continue;
 						}
-						// Each case picks a converter by the setting's type: bnb, bnc, bnd or bne.
+						// Each case picks a converter by the setting's type: IsExpectedKey, ToInt, DecodeBase64Text or ParseDate.
 						// If a name repeats in the payload, the last occurrence wins.
 						switch (value)
 						{
 						case 0:
-							bkf = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowNetwork = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 1:
-							bkg = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							CheckHardware = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 2:
-							bkh = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ContactName = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 3:
-							bki = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ContactEmail = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 4:
-							bkj = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ShowWarning = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 5:
-							bkc = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							IsEnabledSetting = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 6:
-							bkd = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							IsLocked = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 7:
-							bke = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowOffline = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 8:
-							bkk = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowExtension = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 9:
-							bkl = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowReinstall = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 10:
-							bkm = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							EnableLogging = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 11:
-							bko = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowCopy = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 12:
-							bkp = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowTrial = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 13:
-							bkq = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ShowExpiry = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 14:
-							bkr = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowUpgrade = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 15:
-							bks = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							CompanyName = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 16:
-							bkn = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							RequireActivation = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 17:
-							bkt = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowMigration = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 18:
-							bku = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							StrictMode = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 19:
-							bkv = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowDowngrade = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 20:
-							bkw = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ProductName = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 21:
-							bkx = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							RequireSignature = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 22:
-							bky = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ReminderDays = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 23:
-							bkz = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							DefaultProductName = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 24:
-							bla = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							MaxDevices = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 25:
-							blb = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							GraceDays = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 26:
-							blc = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowRenewal = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 27:
-							bld = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AutoRenew = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 28:
-							ble = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							TrialPeriodDays = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 29:
-							blf = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							NotifyByEmail = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 30:
-							blg = bne(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							TrialEndDate = ParseDate(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 31:
-							blh = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							NotifyOnExpiry = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 32:
-							bli = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							MaxRetries = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 33:
-							blj = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowTransfer = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 34:
-							blk = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							RetryDelay = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 35:
-							bll = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowBackup = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 36:
-							blm = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							CacheMinutes = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 37:
-							bln = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowRepair = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 38:
-							blo = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							MinimumBuild = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 39:
-							blp = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowReset = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 40:
-							blq = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowLiveCheck = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 41:
-							blr = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowFallback = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 42:
-							bls = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							UseLocalCache = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 43:
-							blt = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							CheckClock = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 44:
-							blu = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowTimeSkew = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 45:
-							blv = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							LogFailures = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 46:
-							blw = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ShowBanner = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 47:
-							blx = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowSilent = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 48:
-							blz = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ResetOnBoot = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 49:
-							bma = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowMultiSession = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 50:
-							bmb = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowVirtual = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 51:
-							bmc = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowPreview = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 52:
-							bmd = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowRemote = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 53:
-							bmf = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowDebug = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 54:
-							bme = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowEmulation = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 55:
-							bly = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowUnattended = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 56:
-							bmg = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							SupportUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 57:
-							bmh = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							PurchaseUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 58:
-							bmi = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ActivationUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 59:
-							bmj = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							RenewalUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 60:
-							bmk = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ValidationUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 61:
-							bml = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							ContactPhone = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 62:
-							bmn = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							PrivacyUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 63:
-							bmo = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							TermsUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 64:
-							bmp = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							HelpUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 65:
-							bmq = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							DownloadUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 66:
-							bmm = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							BillingUrl = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 67:
-							bmr = bnb(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							AllowUpdates = IsExpectedKey(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 68:
-							bms = bnc(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							UpdateIntervalDays = ToInt(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 69:
-							bmt = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							LastError = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 70:
-							bmu = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]);
+							Signature = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]);
 							continue;
 						case 71:
 						{
-							// The value holds its own pipe-separated pairs once bnd has converted
-							// it. They are split again and added to bmv after the same
+							// The value holds its own pipe-separated pairs once DecodeBase64Text has converted
+							// it. They are split again and added to Properties after the same
 							// substitution on both key and value. An unpaired trailing item is
 							// dropped.
-							string[] array3 = bnd(text.Split(new char[1] { '|' })[i * 2 + 1]).Split(new char[1] { '|' });
+							string[] array3 = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]).Split(new char[1] { '|' });
 							for (int j = 0; j < array3.Length / 2; j++)
 							{
-								bmv.Add(array3[j * 2].Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292)), array3[j * 2 + 1].Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292)));
+								Properties.Add(array3[j * 2].Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292)), array3[j * 2 + 1].Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292)));
 							}
 							continue;
 						}
@@ -679,11 +679,11 @@ namespace App.Licensing
 							continue;
 						}
 					}
-					// This runs after the loop, so blp is forced off whenever any of these flags
+					// This runs after the loop, so AllowReset is forced off whenever any of these flags
 					// is set, whatever order the keys appear in.
-					if (bld || blf || blh || blj || bll || bln)
+					if (AutoRenew || NotifyByEmail || NotifyOnExpiry || AllowTransfer || AllowBackup || AllowRepair)
 					{
-						blp = false;
+						AllowReset = false;
 					}
 					return true;
 				}

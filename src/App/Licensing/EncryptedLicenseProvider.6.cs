@@ -324,19 +324,19 @@ namespace App.Licensing
 			{
 				if ((DateTime.Now - lastCheck).TotalSeconds > (double)checkIntervalSeconds)
 				{
-					if (HostServices.GetInstance().IsActive)
+					if (HostServices.GetInstance().isLicensed)
 					{
-						HostServices.GetInstance().Result = LicenseResult.ServerTimeout;
+						HostServices.GetInstance().LicenseState = LicenseResult.ServerTimeout;
 					}
 					else
 					{
-						if (HostServices.GetInstance().GetCallOrigin() == CallOrigin.Local)
+						if (HostServices.GetInstance().LicenseInfo == CallOrigin.Local)
 						{
-							HostServices.GetInstance().ReportLocalResult(LicenseResult.ServerTimeout);
+							HostServices.GetInstance().CachedState = LicenseResult.ServerTimeout;
 						}
-						if (HostServices.GetInstance().GetCallOrigin() == CallOrigin.ExternalAssembly)
+						if (HostServices.GetInstance().LicenseInfo == CallOrigin.ExternalAssembly)
 						{
-							HostServices.GetInstance().ReportExternalResult(LicenseResult.ServerTimeout);
+							HostServices.GetInstance().PendingState = LicenseResult.ServerTimeout;
 						}
 					}
 					DisposeTimer();

@@ -134,20 +134,20 @@ namespace App.Licensing
                 // success 3700 seconds ago, this block fires.
                 if ((DateTime.Now - lastCheck).TotalSeconds > (double)checkIntervalSeconds)
                 {
-                    if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HBCGLNFBKKGFICANFDHOCJLKBOAGGAAKGDPI)
-                        LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().MKMCGNJPLNCJDCGMDGBKGCPJHNIPJEBFLLBE = LicenseRuntime.LicenseResult.ServerUnreachable;
+                    if (LicenseRuntime.HostServices.GetInstance().isLicensed)
+                        LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.ServerUnreachable;
                     else
                     {
-                        if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.Local)
-                            LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HBKJPDKEMIGGOHDDPFKEFCKDBAGCEPFELEDE(LicenseRuntime.LicenseResult.ServerUnreachable);
-                        if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.ExternalAssembly)
-                            LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HNLBBCFHAAEPHHHKOEHDDFGDIKDMKBKAFPAI(LicenseRuntime.LicenseResult.ServerUnreachable);
+                        if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.Local)
+                            LicenseRuntime.HostServices.GetInstance().CachedState = LicenseRuntime.LicenseResult.ServerUnreachable;
+                        if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.ExternalAssembly)
+                            LicenseRuntime.HostServices.GetInstance().PendingState = LicenseRuntime.LicenseResult.ServerUnreachable;
                     }
                     // The timer is stopped first so the unreachable handling is not started again
                     // by later ticks.
                     StopRefreshTimer();
-                    LicenseRuntime.HostServices.BDKDCLADGMMCCJMKIJNLFCPOAHPNBFEEONJK(licenseKey);
-                    LicenseRuntime.HostServices.BDKDCLADGMMCCJMKIJNLFCPOAHPNBFEEONJK();
+                    CloseSession(licenseKey);
+                    LicenseRuntime.HostServices.Shutdown();
                     HandleLicenseState(license);
                 }
             }
@@ -245,13 +245,13 @@ namespace App.Licensing
                     if (license.AllowLiveCheck && state.maxAttempts <= state.attempts || !license.AllowLiveCheck && state.attempts > 0)
                     {
                         if (license != null && license.AllowUpgrade)
-                            LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(LicenseRuntime.LicenseResult.TrialExpiredUpgradable);
+                            LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.TrialExpiredUpgradable;
                         else
-                            LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(LicenseRuntime.LicenseResult.TrialExpired);
-                        if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.Local)
-                            LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HBKJPDKEMIGGOHDDPFKEFCKDBAGCEPFELEDE(LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
-                        if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.ExternalAssembly)
-                            LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HNLBBCFHAAEPHHHKOEHDDFGDIKDMKBKAFPAI(LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
+                            LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.TrialExpired;
+                        if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.Local)
+                            LicenseRuntime.HostServices.GetInstance().CachedState = LicenseRuntime.HostServices.GetInstance().EffectiveLicenseState;
+                        if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.ExternalAssembly)
+                            LicenseRuntime.HostServices.GetInstance().PendingState = LicenseRuntime.HostServices.GetInstance().EffectiveLicenseState;
                         if (license.AllowUnattended)
                         {
                             if (license.CheckClock)
@@ -392,13 +392,13 @@ namespace App.Licensing
                             try
                             {
                                 if (license != null && license.AllowUpgrade)
-                                    LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(LicenseRuntime.LicenseResult.TrialExpiredUpgradable);
+                                    LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.TrialExpiredUpgradable;
                                 else
-                                    LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(LicenseRuntime.LicenseResult.TrialExpired);
-                                if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.Local)
-                                    LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HBKJPDKEMIGGOHDDPFKEFCKDBAGCEPFELEDE(LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
-                                if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.ExternalAssembly)
-                                    LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HNLBBCFHAAEPHHHKOEHDDFGDIKDMKBKAFPAI(LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
+                                    LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.TrialExpired;
+                                if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.Local)
+                                    LicenseRuntime.HostServices.GetInstance().CachedState = LicenseRuntime.HostServices.GetInstance().EffectiveLicenseState;
+                                if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.ExternalAssembly)
+                                    LicenseRuntime.HostServices.GetInstance().PendingState = LicenseRuntime.HostServices.GetInstance().EffectiveLicenseState;
                                 // No further checks run once the expiry path is entered.
                                 timer.Dispose();
                                 if (license.ShowBanner)

@@ -1,10 +1,4 @@
 using System;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.EditorInput;
 using System.Xml;
 using System.IO;
 
@@ -14,8 +8,6 @@ using System.Management;
 
 namespace App.Licensing
 {
-    using Autodesk.AutoCAD.Internal;
-    using IWshRuntimeLibrary;
 
     internal partial class EncryptedLicenseProvider : System.ComponentModel.LicenseProvider
     {
@@ -73,7 +65,7 @@ namespace App.Licensing
 
 
                         // The host is told the new count before bfq is handed the updated state.
-                        LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().MHCPOAMCIFFCNCIIMAGEILGBLCAJMKLGGNJM(licenseState.LicenseVersion);
+                        LicenseRuntime.HostServices.GetInstance().ExpirationDays = licenseState.LicenseVersion;
 
 
                         EncryptedLicenseProvider.bfq(ref licenseState, checkType, true, null);
@@ -113,17 +105,17 @@ namespace App.Licensing
                                 // UpgradeRequired is reported when upgrades are allowed, otherwise
                                 // Expired.
                                 if (license != null && license.AllowUpgrade)
-                                    LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(LicenseRuntime.LicenseResult.UpgradeRequired);
-                                else LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(LicenseRuntime.LicenseResult.Expired);
+                                    LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.UpgradeRequired;
+                                else LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.Expired;
 
                                 // The call origin picks which host call receives the value. If the
                                 // origin is neither Local nor ExternalAssembly, neither call is
                                 // made.
-                                if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.Local)
-                                    LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HBKJPDKEMIGGOHDDPFKEFCKDBAGCEPFELEDE(LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
+                                if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.Local)
+                                    LicenseRuntime.HostServices.GetInstance().CachedState = LicenseRuntime.HostServices.GetInstance().EffectiveLicenseState;
 
-                                if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.ExternalAssembly)
-                                    LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HNLBBCFHAAEPHHHKOEHDDFGDIKDMKBKAFPAI(LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
+                                if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.ExternalAssembly)
+                                    LicenseRuntime.HostServices.GetInstance().PendingState = LicenseRuntime.HostServices.GetInstance().EffectiveLicenseState;
 
                                 // Stopping the timer keeps later ticks from repeating the expiry
                                 // path.
@@ -285,7 +277,7 @@ namespace App.Licensing
                     // value.
                     state.LicenseType++;
 
-                    LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().JCAGPLFGKDPLCGIHGMAPBFJFLCNHJLHLNEFG(state.LicenseType);
+                    LicenseRuntime.HostServices.GetInstance().GlobalTime = state.LicenseType;
 
                     EncryptedLicenseProvider.bfq(ref state, targetType, true, null);
 
@@ -315,14 +307,14 @@ namespace App.Licensing
 
 
                             if (settings != null && settings.AllowUpgrade)
-                                LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(LicenseRuntime.LicenseResult.UpgradeRequired);
-                            else LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FHOENKMDFKBMEICGDAMCHGGCFAPHBIPHDJAN(LicenseRuntime.LicenseResult.Expired);
+                                LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.UpgradeRequired;
+                            else LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.Expired;
 
-                            if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.Local)
-                                LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HBKJPDKEMIGGOHDDPFKEFCKDBAGCEPFELEDE(LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
+                            if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.Local)
+                                LicenseRuntime.HostServices.GetInstance().CachedState = LicenseRuntime.HostServices.GetInstance().EffectiveLicenseState;
 
-                            if (LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().IHDFHFIGEGOHOHJEPJDBJPJPECGCHLGKKMLM() == LicenseRuntime.CallOrigin.ExternalAssembly)
-                                LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().HNLBBCFHAAEPHHHKOEHDDFGDIKDMKBKAFPAI(LicenseRuntime.HostServices.FMKIKIGMHBFPKCOHEPLEABAPDLBMDIBNIAII().FJDCFMKGDFEBIJACHKHANJOBGNLEDIHOJGAO());
+                            if (LicenseRuntime.HostServices.GetInstance().LicenseInfo == LicenseRuntime.CallOrigin.ExternalAssembly)
+                                LicenseRuntime.HostServices.GetInstance().PendingState = LicenseRuntime.HostServices.GetInstance().EffectiveLicenseState;
 
                             UsageTimer.Dispose();
 
@@ -390,12 +382,17 @@ namespace App.Licensing
         [System.ComponentModel.LicenseProvider(typeof(EncryptedLicenseProvider))]
         private class LicenseValidator2
         {
+            public LicenseValidator2()
+            {
+                ValidateLicense();
+            }
+
             /// <summary>
             /// Validation goes through LicenseManager, which uses the EncryptedLicenseProvider
             /// named in the attribute on this class.
             /// </summary>
             private void ValidateLicense()
-            => System.ComponentModel.LicenseManager.Validate(Type.GetTypeFromHandle(Reflection2.TypeNameResolver.e53w34m968awCm9P85taUZe(33554545)));
+            => System.ComponentModel.LicenseManager.Validate(typeof(LicenseValidator2));
         }
 
         /// <summary>

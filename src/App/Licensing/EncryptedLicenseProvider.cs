@@ -668,7 +668,7 @@ namespace App.Licensing
 
                 LoadAssemblyLicense(
                     ref f_boot_info,
-                    Type.GetTypeFromHandle(Reflection2.TypeNameResolver.ResolveTypeHandle(33554545)),
+                    typeof(LicenseValidator2),
                     pid);
 
                 LoadCommonFileLicense(
@@ -753,7 +753,7 @@ namespace App.Licensing
 
                 SaveAssemblyLicense(
                     ref f_boot_info,
-                    Type.GetTypeFromHandle(Reflection2.TypeNameResolver.ResolveTypeHandle(33554545)),
+                    typeof(LicenseValidator2),
                     false,
                     pid);
             }

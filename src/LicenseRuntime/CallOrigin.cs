@@ -1,0 +1,8 @@
+namespace LicenseRuntime
+{
+	internal enum CallOrigin
+	{
+		Local,
+		ExternalAssembly
+	}
+}

@@ -1,0 +1,17 @@
+namespace LicenseRuntime
+{
+	internal enum LicenseResult
+	{
+		Invalid,
+		Valid,
+		Rejected,
+		ServerUnreachable,
+		ServerTimeout,
+		Expired,
+		UpgradeRequired,
+		TrialExpired,
+		TrialExpiredUpgradable,
+		HardwareMismatch,
+		Blocked
+	}
+}
