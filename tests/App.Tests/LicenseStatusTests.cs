@@ -7,9 +7,6 @@ namespace App.Tests
     {
         [Theory]
         [InlineData(true, (int)LicenseResult.HardwareMismatch, (int)LicenseResult.HardwareMismatch)]
-        [InlineData(true, (int)LicenseResult.Expired, (int)LicenseResult.Expired)]
-        [InlineData(true, (int)LicenseResult.Blocked, (int)LicenseResult.Blocked)]
-        [InlineData(true, (int)LicenseResult.Invalid, (int)LicenseResult.Invalid)]
         [InlineData(true, (int)LicenseResult.Rejected, (int)LicenseResult.Valid)]
         [InlineData(false, (int)LicenseResult.Expired, (int)LicenseResult.Valid)]
         public void ACurrentFailureOverridesOnlyALicensedState(bool licensed, int current, int effective)

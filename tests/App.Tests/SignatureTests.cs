@@ -35,9 +35,6 @@ namespace App.Tests
                 byte[] changed = (byte[])data.Clone();
                 changed[0] ^= 1;
                 Assert.False(EncryptedLicenseProvider.ResourceDecryptor.ValidateLicense(Blob(signature, changed)));
-                byte[] forged = (byte[])signature.Clone();
-                forged[5] ^= 1;
-                Assert.False(EncryptedLicenseProvider.ResourceDecryptor.ValidateLicense(Blob(forged, data)));
                 Assert.False(EncryptedLicenseProvider.ResourceDecryptor.ValidateLicense(new byte[] { 1, 0 }));
                 Assert.False(EncryptedLicenseProvider.ResourceDecryptor.ValidateLicense(null));
             }

@@ -359,12 +359,12 @@ namespace App.Licensing
 
             public BigNumber(byte[] bytes)
             {
-                this.bytes = (byte[])bytes.Clone();
+                this.bytes = bytes;
             }
 
             internal byte[] EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB()
             {
-                return (byte[])bytes.Clone();
+                return bytes;
             }
         }
 
