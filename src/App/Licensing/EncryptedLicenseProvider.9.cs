@@ -166,6 +166,7 @@ namespace App.Licensing
                 }
 
                 status.isLicensed = true;
+                status.currentState = LicenseResult.Valid;
                 status.LicenseState = LicenseResult.Valid;
                 return new ProviderLicense(instance, key);
             }
@@ -175,7 +176,7 @@ namespace App.Licensing
         /// Starts, once per process, the monitor of each evaluation switch that is on. They share
         /// one counter, and the bce lock keeps their first ticks waiting until all are counted.
         /// </summary>
-        static void StartMonitors(ResourceDecryptor settings, LicenseData data, Type type)
+        internal static void StartMonitors(ResourceDecryptor settings, LicenseData data, Type type)
         {
             lock (bce)
             {
