@@ -92,5 +92,25 @@ namespace App.Tests
             Assert.Equal(sessions, EncryptedLicenseProvider.ChannelSession.GetSessionCount());
             Assert.True(shutdown);
         }
+
+        [Fact]
+        public void TheExitCheckReachesEverySessionWhenOneClosesItself()
+        {
+            HostServices.GetInstance().LicenseInfo = CallOrigin.Local;
+            EncryptedLicenseProvider.ResourceDecryptor settings = new EncryptedLicenseProvider.ResourceDecryptor { ContactEmail = address, CheckClock = false };
+            ChannelFactory<EncryptedLicenseProvider.ILicenseService> factory = new ChannelFactory<EncryptedLicenseProvider.ILicenseService>(
+                new NetTcpBinding(SecurityMode.None), new EndpointAddress(address));
+            int sessions = EncryptedLicenseProvider.ChannelSession.GetSessionCount();
+            for (int i = 0; i < 2; i++)
+            {
+                EncryptedLicenseProvider.ChannelSession session = new EncryptedLicenseProvider.ChannelSession(
+                    1, new byte[4], Guid.NewGuid(), 0, address, 0, settings, factory.CreateChannel(), factory);
+                EncryptedLicenseProvider.ChannelSession.RegisterSession(session.licenseKey, session);
+            }
+
+            EncryptedLicenseProvider.ChannelSession.ValidateAll(true);
+
+            Assert.Equal(sessions, EncryptedLicenseProvider.ChannelSession.GetSessionCount());
+        }
     }
 }

@@ -16,8 +16,8 @@ namespace App.Licensing
             /// <summary>
             /// Holds the dictionary lock for the whole loop, network calls included, so
             /// ValidateInstance and other callers wait until every session has been checked.
-            /// Anything on this thread that changes instances during the loop breaks the
-            /// enumerator, because Monitor lets the same thread re-enter.
+            /// The loop runs over a copy, so a session that closes itself on this thread, which
+            /// Monitor lets re-enter, does not end the loop for the others.
             /// </summary>
             internal static void ValidateAll(object state)
             {
@@ -28,7 +28,7 @@ namespace App.Licensing
                     // The lock object is captured in a local so the finally block releases the
                     // same object it entered, and only if the enter succeeded.
                     Monitor.Enter(lockObject = instances, ref lockTaken);
-                    foreach (KeyValuePair<string, ChannelSession> entry in instances)
+                    foreach (KeyValuePair<string, ChannelSession> entry in new List<KeyValuePair<string, ChannelSession>>(instances))
                         entry.Value.Validate(state);
                 }
                 finally
