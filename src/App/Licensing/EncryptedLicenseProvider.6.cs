@@ -533,7 +533,10 @@ namespace App.Licensing
 
 			internal static void RegisterSession(string key, ChannelSession session)
 			{
-				instances.Add(key, session);
+				lock (instances)
+				{
+					instances.Add(key, session);
+				}
 			}
 
 			internal string licenseKey = Guid.NewGuid().ToString();
