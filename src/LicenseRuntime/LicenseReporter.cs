@@ -33,7 +33,7 @@ namespace LicenseRuntime
 			// Outputs start false so the early return reports no flags.
 			flag1 = flag2 = flag3 = flag4 = flag5 = flag6 = false;
 
-			if (ResourceStringDecoder.bah(1032)) return;
+			if (ResourceStringDecoder.DecodeFlag(1032)) return;
 
 			var decryptor = new EncryptedLicenseProvider.ResourceDecryptor
 			{

@@ -13,8 +13,8 @@ namespace LicenseRuntime
 		internal LicenseStatus() { }
 
 		public bool FloatingLicense { get; set; }
-		public string LicenseServer { get; set; } = ResourceStringDecoder.baj(3992);
-		public string ProductKey { get; set; } = ResourceStringDecoder.baj(3992);
+		public string LicenseServer { get; set; } = ResourceStringDecoder.Decode(3992);
+		public string ProductKey { get; set; } = ResourceStringDecoder.Decode(3992);
 		/// <summary>
 		/// Defaults to the moment of construction, not to a stored expiry.
 		/// </summary>
@@ -67,7 +67,7 @@ namespace LicenseRuntime
 					EncryptedLicenseProvider.LoadFileLicense(ref data, null, true);
 					// SetLicenseText applies the reverse replacement, so stored and shown text
 					// round-trip.
-					return (data ?? new EncryptedLicenseProvider.LicenseData()).CustomerName.Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292));
+					return (data ?? new EncryptedLicenseProvider.LicenseData()).CustomerName.Replace(ResourceStringDecoder.Decode(4672), ResourceStringDecoder.Decode(1292));
 				}
 			}
 			catch { }
@@ -77,8 +77,8 @@ namespace LicenseRuntime
 
 		public void SetLicenseText(string text)
 		{
-			// Writes only when bah(1036) is true, and failures are swallowed without notice.
-			if (ResourceStringDecoder.bah(1036))
+			// Writes only when DecodeFlag(1036) is true, and failures are swallowed without notice.
+			if (ResourceStringDecoder.DecodeFlag(1036))
 			{
 				try
 				{
@@ -91,7 +91,7 @@ namespace LicenseRuntime
 						EncryptedLicenseProvider.LoadFileLicense(ref data, null, true);
 						// A missing license gets a new record, so the text can still be saved.
 						if (data == null) data = new EncryptedLicenseProvider.LicenseData();
-						data.CustomerName = text.Replace(ResourceStringDecoder.baj(1292), ResourceStringDecoder.baj(4672));
+						data.CustomerName = text.Replace(ResourceStringDecoder.Decode(1292), ResourceStringDecoder.Decode(4672));
 						EncryptedLicenseProvider.bfq(ref data, this.GetType(), true, null);
 					}
 				}

@@ -14,7 +14,7 @@ namespace App.Licensing {
     [MethodImpl(MethodImplOptions.NoInlining)] internal static string EncryptText(string text) {
       byte[] key = Encoding.ASCII.GetBytes("KEY_PLACEHOLDER_0123456789ABCDEF");
       byte[] iv = Encoding.ASCII.GetBytes("IV_PLACEHOLDER__");
-      SymmetricAlgorithm algorithm = ResourceStringDecoder.baf();
+      SymmetricAlgorithm algorithm = ResourceStringDecoder.CreateCipher();
       algorithm.Mode = CipherMode.CBC;
       ICryptoTransform encryptor = algorithm.CreateEncryptor(key, iv);
       MemoryStream buffer = new MemoryStream();
@@ -31,7 +31,7 @@ namespace App.Licensing {
     }
     internal static string BuildFormattedKey(bool updateKey) {
       if (updateKey) ComputeKey();
-      string key = ResourceStringDecoder.baj(4060);
+      string key = ResourceStringDecoder.Decode(4060);
       // The salt is prepended only when the key is recomputed. A call with false encrypts the bare
       // decoded text.
       if (updateKey && Salt.Length > 0) key = Salt + key;
@@ -41,11 +41,11 @@ namespace App.Licensing {
       // Only the first 16 bytes of the UTF-16 form of the Base64 cipher text are used, each
       // formatted by the decoded format string. One CBC block already gives 24 Base64 characters,
       // which is 48 bytes, so index 15 is always in range.
-      for (int i = 0; i < 16; i++) key += bytes[i].ToString(ResourceStringDecoder.baj(4044));
+      for (int i = 0; i < 16; i++) key += bytes[i].ToString(ResourceStringDecoder.Decode(4044));
       // Each Insert offset is counted on the string that already holds the separators inserted
       // before it. Keep the four inserts in this order, or change every offset together.
-      key = ResourceStringDecoder.baj(3432) + key + ResourceStringDecoder.baj(3436); key = key.Insert(9, ResourceStringDecoder.baj(2184)); key = key.Insert(14, ResourceStringDecoder.baj(2184));
-      key = key.Insert(19, ResourceStringDecoder.baj(2184)); key = key.Insert(24, ResourceStringDecoder.baj(2184));
+      key = ResourceStringDecoder.Decode(3432) + key + ResourceStringDecoder.Decode(3436); key = key.Insert(9, ResourceStringDecoder.Decode(2184)); key = key.Insert(14, ResourceStringDecoder.Decode(2184));
+      key = key.Insert(19, ResourceStringDecoder.Decode(2184)); key = key.Insert(24, ResourceStringDecoder.Decode(2184));
       // LastKey is updated only on a recomputing call, so a call with false leaves the last
       // published key unchanged.
       if (updateKey) LastKey = key;
@@ -74,19 +74,19 @@ namespace App.Licensing {
       }
       // The suffix is appended even when every lookup gave an empty string, so the encrypted input
       // is never empty.
-      KeyCache += ResourceStringDecoder.baj(4064);
+      KeyCache += ResourceStringDecoder.Decode(4064);
       if (Salt.Length > 0) KeyCache = Salt + KeyCache;
       KeyCache = EncryptText(KeyCache);
       byte[] bytes = Encoding.Unicode.GetBytes(KeyCache);
       KeyCache = "";
       // Same 16-byte truncation as in BuildFormattedKey. Both methods must format alike for a
       // stored key to compare equal to a freshly computed one.
-      for (int i = 0; i < 16; i++) KeyCache += bytes[i].ToString(ResourceStringDecoder.baj(4044));
+      for (int i = 0; i < 16; i++) KeyCache += bytes[i].ToString(ResourceStringDecoder.Decode(4044));
       // The inserts run left to right, so each offset already includes the separators added
       // earlier. Do not reorder them.
-      KeyCache = ResourceStringDecoder.baj(3432) + KeyCache + ResourceStringDecoder.baj(3436); KeyCache = KeyCache.Insert(9, ResourceStringDecoder.baj(2184));
-      KeyCache = KeyCache.Insert(14, ResourceStringDecoder.baj(2184)); KeyCache = KeyCache.Insert(19, ResourceStringDecoder.baj(2184));
-      KeyCache = KeyCache.Insert(24, ResourceStringDecoder.baj(2184));
+      KeyCache = ResourceStringDecoder.Decode(3432) + KeyCache + ResourceStringDecoder.Decode(3436); KeyCache = KeyCache.Insert(9, ResourceStringDecoder.Decode(2184));
+      KeyCache = KeyCache.Insert(14, ResourceStringDecoder.Decode(2184)); KeyCache = KeyCache.Insert(19, ResourceStringDecoder.Decode(2184));
+      KeyCache = KeyCache.Insert(24, ResourceStringDecoder.Decode(2184));
       return KeyCache;
     }
     /// <summary>
@@ -141,7 +141,7 @@ namespace App.Licensing {
     static string ReadFromShare(string path, string streamName) {
       // Opens the named stream with read access, shared read and open-existing, so a missing
       // stream gives an invalid handle instead of creating one.
-      uint handle = CreateFile(path + ResourceStringDecoder.baj(3520) + streamName, 2147483648, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
+      uint handle = CreateFile(path + ResourceStringDecoder.Decode(3520) + streamName, 2147483648, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
       // uint.MaxValue is the invalid handle value as seen through a 32-bit return.
       if (handle != uint.MaxValue) {
         uint size = GetFileSize(handle, IntPtr.Zero);
@@ -161,7 +161,7 @@ namespace App.Licensing {
       byte[] bytes = Encoding.ASCII.GetBytes(data);
       // Opens the named stream with write access and create-always, so any earlier content of that
       // stream is replaced.
-      uint handle = CreateFile(path + ResourceStringDecoder.baj(3520) + streamName, 1073741824, 2, IntPtr.Zero, 2, 0, IntPtr.Zero);
+      uint handle = CreateFile(path + ResourceStringDecoder.Decode(3520) + streamName, 1073741824, 2, IntPtr.Zero, 2, 0, IntPtr.Zero);
       bool ok = WriteFile(handle, bytes, (uint) bytes.Length, ref written, IntPtr.Zero);
       CloseHandle(handle);
       // A failed write returns 33 rather than a byte count.
@@ -174,12 +174,12 @@ namespace App.Licensing {
       if (!cpuIdLoaded) {
         try {
           string id = string.Empty;
-          ManagementClass processorClass = new ManagementClass(ResourceStringDecoder.baj(4068));
+          ManagementClass processorClass = new ManagementClass(ResourceStringDecoder.Decode(4068));
           ManagementObjectCollection processors = processorClass.GetInstances();
           foreach (ManagementObject processor in processors) {
             if (id == string.Empty) {
               try {
-                id = processor.Properties[ResourceStringDecoder.baj(4072)].Value.ToString();
+                id = processor.Properties[ResourceStringDecoder.Decode(4072)].Value.ToString();
                 if (id.Length == 0) id = string.Empty; else {
                   break;
                 }
@@ -198,8 +198,8 @@ namespace App.Licensing {
         // The flag is set before the query, so a failing lookup is never retried in this process.
         boardIdLoaded = true;
         try {
-          ManagementObjectCollection boards = GetWmiInstances(ResourceStringDecoder.baj(4076));
-          boardIdCache = GetFirstProperty(boards, ResourceStringDecoder.baj(4080)) + GetFirstProperty(boards, ResourceStringDecoder.baj(4084)) + GetFirstProperty(boards, ResourceStringDecoder.baj(4088));
+          ManagementObjectCollection boards = GetWmiInstances(ResourceStringDecoder.Decode(4076));
+          boardIdCache = GetFirstProperty(boards, ResourceStringDecoder.Decode(4080)) + GetFirstProperty(boards, ResourceStringDecoder.Decode(4084)) + GetFirstProperty(boards, ResourceStringDecoder.Decode(4088));
         } catch { }
         if (boardIdCache == string.Empty) boardIdCache = "";
       }
@@ -212,15 +212,15 @@ namespace App.Licensing {
           if (mac.Length == 0) {
             mac = string.Empty;
             ManagementClass
-            adapterClass = new ManagementClass(ResourceStringDecoder.baj(4092)); ManagementObjectCollection adapters = adapterClass.GetInstances();
+            adapterClass = new ManagementClass(ResourceStringDecoder.Decode(4092)); ManagementObjectCollection adapters = adapterClass.GetInstances();
             foreach (ManagementObject adapter in adapters) {
               if (mac == string.Empty) {
                 try {
                   // Only adapters whose flag property is a true boolean and that have a non-empty
                   // address are taken. The first match wins.
-                  if (adapter[ResourceStringDecoder.baj(4096)] != null && (bool)adapter[ResourceStringDecoder.baj(4096)] && adapter[ResourceStringDecoder.baj(4100)] != null && adapter[ResourceStringDecoder.baj(4100)].ToString().Length > 0) {
-                    mac = adapter[ResourceStringDecoder.baj(4100)].ToString().ToUpper();
-                    mac = mac.Replace(ResourceStringDecoder.baj(3520), "");
+                  if (adapter[ResourceStringDecoder.Decode(4096)] != null && (bool)adapter[ResourceStringDecoder.Decode(4096)] && adapter[ResourceStringDecoder.Decode(4100)] != null && adapter[ResourceStringDecoder.Decode(4100)].ToString().Length > 0) {
+                    mac = adapter[ResourceStringDecoder.Decode(4100)].ToString().ToUpper();
+                    mac = mac.Replace(ResourceStringDecoder.Decode(3520), "");
                   }
                 } catch {
                 }
@@ -243,10 +243,10 @@ namespace App.Licensing {
       if (!adapterIdLoaded) {
         try {
           List<string> adapterMacs = new List<string>();
-          ManagementObjectSearcher searcher = new ManagementObjectSearcher(ResourceStringDecoder.baj(4104));
+          ManagementObjectSearcher searcher = new ManagementObjectSearcher(ResourceStringDecoder.Decode(4104));
           string adapterMac;
-          foreach (ManagementObject adapter in searcher.Get()) if (adapter[ResourceStringDecoder.baj(4108)].ToString().Contains(ResourceStringDecoder.baj(4112))) {
-            adapterMac = adapter[ResourceStringDecoder.baj(4116)].ToString().Replace(ResourceStringDecoder.baj(3520), "");
+          foreach (ManagementObject adapter in searcher.Get()) if (adapter[ResourceStringDecoder.Decode(4108)].ToString().Contains(ResourceStringDecoder.Decode(4112))) {
+            adapterMac = adapter[ResourceStringDecoder.Decode(4116)].ToString().Replace(ResourceStringDecoder.Decode(3520), "");
             adapterMacs.Add(adapterMac);
           }
           string bestMac = ""; int bestIndex = int.MaxValue; string formatted = "";
@@ -261,14 +261,14 @@ namespace App.Licensing {
                   // Pairs of hex digits are joined with the separator. For example, 12 digits give
                   // 6 pairs and 5 separators.
                   for (int i = 0; i < physical.Length / 2; i++) {
-                    if (i > 0) formatted += ResourceStringDecoder.baj(2184);
+                    if (i > 0) formatted += ResourceStringDecoder.Decode(2184);
                     formatted += physical.Substring(i * 2, 2);
                   }
-                  byte[] hash = ResourceStringDecoder.bag(Encoding.Unicode.GetBytes(formatted));
+                  byte[] hash = ResourceStringDecoder.TransformBytes(Encoding.Unicode.GetBytes(formatted));
                   // The short id is built from bytes 3 and 11 of the hash. Two adapters with the
                   // same short id make Add throw; the catch skips that entry.
-                  string shortId = hash[3].ToString(ResourceStringDecoder.baj(4044));
-                  shortId += hash[11].ToString(ResourceStringDecoder.baj(4044));
+                  string shortId = hash[3].ToString(ResourceStringDecoder.Decode(4044));
+                  shortId += hash[11].ToString(ResourceStringDecoder.Decode(4044));
                   knownIds.Add(shortId, shortId);
                 }
               }
@@ -287,7 +287,7 @@ namespace App.Licensing {
           formatted = "";
           if (bestMac.Length > 0) {
             for (int i = 0; i < bestMac.Length / 2; i++) {
-              if (i > 0) formatted += ResourceStringDecoder.baj(2184);
+              if (i > 0) formatted += ResourceStringDecoder.Decode(2184);
               formatted += bestMac.Substring(i * 2, 2);
             }
             adapterIdCache = formatted;
@@ -345,8 +345,8 @@ namespace App.Licensing {
         try {
           // The flag is set first, so a partial failure leaves an empty result that is never
           // retried.
-          productIdLoaded = true; ManagementObjectCollection instances = GetWmiInstances(ResourceStringDecoder.baj(4120));
-          productIdCache = GetFirstProperty(instances, ResourceStringDecoder.baj(4084)) + GetFirstProperty(instances, ResourceStringDecoder.baj(4124)) + GetFirstProperty(instances, ResourceStringDecoder.baj(4128)) + GetFirstProperty(instances, ResourceStringDecoder.baj(508));
+          productIdLoaded = true; ManagementObjectCollection instances = GetWmiInstances(ResourceStringDecoder.Decode(4120));
+          productIdCache = GetFirstProperty(instances, ResourceStringDecoder.Decode(4084)) + GetFirstProperty(instances, ResourceStringDecoder.Decode(4124)) + GetFirstProperty(instances, ResourceStringDecoder.Decode(4128)) + GetFirstProperty(instances, ResourceStringDecoder.Decode(508));
         } catch {
           productIdCache = "";
         }
@@ -356,7 +356,7 @@ namespace App.Licensing {
     static string GetUuid() {
       if (!uuidLoaded) {
         try {
-          uuidLoaded = true; uuidCache = GetWmiProperty(ResourceStringDecoder.baj(4132), ResourceStringDecoder.baj(4088));
+          uuidLoaded = true; uuidCache = GetWmiProperty(ResourceStringDecoder.Decode(4132), ResourceStringDecoder.Decode(4088));
         } catch {
           uuidCache = "";
         }
@@ -369,17 +369,17 @@ namespace App.Licensing {
       serialLoaded = true; serialCache = "";
       try {
         ArrayList diskIds = new ArrayList();
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher(ResourceStringDecoder.baj(4136));
+        ManagementObjectSearcher searcher = new ManagementObjectSearcher(ResourceStringDecoder.Decode(4136));
         // Only disks whose two named properties are non-null are kept, and of those only disks
         // whose second property does not equal either of the two excluded values.
-        foreach (ManagementObject disk in searcher.Get()) if (disk[ResourceStringDecoder.baj(4140)] != null && disk[ResourceStringDecoder.baj(4144)] != null && disk[ResourceStringDecoder.baj(4144)].ToString() != ResourceStringDecoder.baj(4148) && disk[ResourceStringDecoder.baj(4144)].ToString() != ResourceStringDecoder.baj(4152)) diskIds.Add(disk[ResourceStringDecoder.baj(4140)].ToString());
-        searcher = new ManagementObjectSearcher(ResourceStringDecoder.baj(4156));
+        foreach (ManagementObject disk in searcher.Get()) if (disk[ResourceStringDecoder.Decode(4140)] != null && disk[ResourceStringDecoder.Decode(4144)] != null && disk[ResourceStringDecoder.Decode(4144)].ToString() != ResourceStringDecoder.Decode(4148) && disk[ResourceStringDecoder.Decode(4144)].ToString() != ResourceStringDecoder.Decode(4152)) diskIds.Add(disk[ResourceStringDecoder.Decode(4140)].ToString());
+        searcher = new ManagementObjectSearcher(ResourceStringDecoder.Decode(4156));
         ManagementObjectCollection media = searcher.Get(); string mediaId; object serial;
         foreach (string diskId in diskIds) {
-          foreach (ManagementObject medium in media) if (medium[ResourceStringDecoder.baj(4160)] != null) {
-            mediaId = medium[ResourceStringDecoder.baj(4160)].ToString();
-            if (mediaId == diskId && medium[ResourceStringDecoder.baj(4088)] != null) {
-              serial = medium[ResourceStringDecoder.baj(4088)];
+          foreach (ManagementObject medium in media) if (medium[ResourceStringDecoder.Decode(4160)] != null) {
+            mediaId = medium[ResourceStringDecoder.Decode(4160)].ToString();
+            if (mediaId == diskId && medium[ResourceStringDecoder.Decode(4088)] != null) {
+              serial = medium[ResourceStringDecoder.Decode(4088)];
               // An empty serial, or one starting with character 31, stops the search for this disk
               // and moves on to the next one.
               if (serial == null || serial.ToString() == string.Empty || serial.ToString()[0] == Convert.ToChar(31)) {

@@ -30,47 +30,47 @@ namespace App.Licensing
             /// Decrypt matches fields by comparing these strings, and Encrypt writes the same ones.
             /// Changing a tag makes fields in records written with the old tag be silently skipped.
             /// </summary>
-            static internal string LicenseField01 = ResourceStringDecoder.baj(4192);
-            static internal string LicenseField02 = ResourceStringDecoder.baj(4196);
-            static internal string LicenseField03 = ResourceStringDecoder.baj(4200);
-            static internal string LicenseField04 = ResourceStringDecoder.baj(4204);
-            static internal string LicenseField05 = ResourceStringDecoder.baj(4208);
-            static internal string LicenseField06 = ResourceStringDecoder.baj(4212);
-            static internal string LicenseField07 = ResourceStringDecoder.baj(4216);
-            static internal string LicenseField08 = ResourceStringDecoder.baj(4220);
-            static internal string LicenseField09 = ResourceStringDecoder.baj(4224);
-            static internal string LicenseField10 = ResourceStringDecoder.baj(4228);
-            static internal string LicenseField11 = ResourceStringDecoder.baj(4232);
-            static internal string LicenseField12 = ResourceStringDecoder.baj(4236);
-            static internal string LicenseField13 = ResourceStringDecoder.baj(4240);
-            static internal string ProductNameTag = ResourceStringDecoder.baj(4244);
-            static internal string LicenseField15 = ResourceStringDecoder.baj(4248);
-            static internal string LicenseField16 = ResourceStringDecoder.baj(4252);
-            static internal string LicenseField17 = ResourceStringDecoder.baj(4256);
-            static internal string LicenseField18 = ResourceStringDecoder.baj(4260);
-            static internal string LicenseField19 = ResourceStringDecoder.baj(4264);
-            static internal string LicenseField20 = ResourceStringDecoder.baj(4268);
-            static internal string LicenseField21 = ResourceStringDecoder.baj(4272);
-            static internal string LicenseField22 = ResourceStringDecoder.baj(4276);
-            static internal string LicenseField23 = ResourceStringDecoder.baj(4280);
-            static internal string LicenseField24 = ResourceStringDecoder.baj(4284);
-            static internal string LicenseField25 = ResourceStringDecoder.baj(4288);
-            static internal string LicenseField26 = ResourceStringDecoder.baj(4292);
-            static internal string IntValueOneTag = ResourceStringDecoder.baj(768);
-			static internal string IntValueTwoTag=ResourceStringDecoder.baj(4296);
-            static internal string IntValueThreeTag=ResourceStringDecoder.baj(512);
-            static internal string IntValueFourTag=ResourceStringDecoder.baj(4300);
-            static internal string UlongValueTag=ResourceStringDecoder.baj(1100);
-            static internal string IssueDateTag=ResourceStringDecoder.baj(1032);
-            static internal string ExpiryDateTag=ResourceStringDecoder.baj(4304);
-            static internal string CustomerNameTag=ResourceStringDecoder.baj(4308);
-            static internal string EarliestDateTag = ResourceStringDecoder.baj(1024);
+            static internal string LicenseField01 = ResourceStringDecoder.Decode(4192);
+            static internal string LicenseField02 = ResourceStringDecoder.Decode(4196);
+            static internal string LicenseField03 = ResourceStringDecoder.Decode(4200);
+            static internal string LicenseField04 = ResourceStringDecoder.Decode(4204);
+            static internal string LicenseField05 = ResourceStringDecoder.Decode(4208);
+            static internal string LicenseField06 = ResourceStringDecoder.Decode(4212);
+            static internal string LicenseField07 = ResourceStringDecoder.Decode(4216);
+            static internal string LicenseField08 = ResourceStringDecoder.Decode(4220);
+            static internal string LicenseField09 = ResourceStringDecoder.Decode(4224);
+            static internal string LicenseField10 = ResourceStringDecoder.Decode(4228);
+            static internal string LicenseField11 = ResourceStringDecoder.Decode(4232);
+            static internal string LicenseField12 = ResourceStringDecoder.Decode(4236);
+            static internal string LicenseField13 = ResourceStringDecoder.Decode(4240);
+            static internal string ProductNameTag = ResourceStringDecoder.Decode(4244);
+            static internal string LicenseField15 = ResourceStringDecoder.Decode(4248);
+            static internal string LicenseField16 = ResourceStringDecoder.Decode(4252);
+            static internal string LicenseField17 = ResourceStringDecoder.Decode(4256);
+            static internal string LicenseField18 = ResourceStringDecoder.Decode(4260);
+            static internal string LicenseField19 = ResourceStringDecoder.Decode(4264);
+            static internal string LicenseField20 = ResourceStringDecoder.Decode(4268);
+            static internal string LicenseField21 = ResourceStringDecoder.Decode(4272);
+            static internal string LicenseField22 = ResourceStringDecoder.Decode(4276);
+            static internal string LicenseField23 = ResourceStringDecoder.Decode(4280);
+            static internal string LicenseField24 = ResourceStringDecoder.Decode(4284);
+            static internal string LicenseField25 = ResourceStringDecoder.Decode(4288);
+            static internal string LicenseField26 = ResourceStringDecoder.Decode(4292);
+            static internal string IntValueOneTag = ResourceStringDecoder.Decode(768);
+			static internal string IntValueTwoTag=ResourceStringDecoder.Decode(4296);
+            static internal string IntValueThreeTag=ResourceStringDecoder.Decode(512);
+            static internal string IntValueFourTag=ResourceStringDecoder.Decode(4300);
+            static internal string UlongValueTag=ResourceStringDecoder.Decode(1100);
+            static internal string IssueDateTag=ResourceStringDecoder.Decode(1032);
+            static internal string ExpiryDateTag=ResourceStringDecoder.Decode(4304);
+            static internal string CustomerNameTag=ResourceStringDecoder.Decode(4308);
+            static internal string EarliestDateTag = ResourceStringDecoder.Decode(1024);
 
-            static internal string IsActiveTag = ResourceStringDecoder.baj(1012);
-            static internal string CustomerEmailTag = ResourceStringDecoder.baj(776);
-            static internal string NotesTag = ResourceStringDecoder.baj(20);
-			static internal string LicenseField39=ResourceStringDecoder.baj(4312);
-			static internal string LicenseField40=ResourceStringDecoder.baj(888);
+            static internal string IsActiveTag = ResourceStringDecoder.Decode(1012);
+            static internal string CustomerEmailTag = ResourceStringDecoder.Decode(776);
+            static internal string NotesTag = ResourceStringDecoder.Decode(20);
+			static internal string LicenseField39=ResourceStringDecoder.Decode(4312);
+			static internal string LicenseField40=ResourceStringDecoder.Decode(888);
 
             public MessageTokens()
             {
@@ -98,42 +98,42 @@ namespace App.Licensing
                 ArrayList als = new ArrayList();
                 Dictionary<string, string> dicDesc = new Dictionary<string, string>();
 
-                ManagementObjectSearcher mcSearcher = new ManagementObjectSearcher(ResourceStringDecoder.baj(4136));
+                ManagementObjectSearcher mcSearcher = new ManagementObjectSearcher(ResourceStringDecoder.Decode(4136));
                 Hashtable htSouse = new Hashtable();
                 foreach (ManagementObject mnObj in mcSearcher.Get())
                 {
                     // An adapter is considered only if both properties exist and the second is not
                     // one of the two excluded values.
-                    if (mnObj[ResourceStringDecoder.baj(4140)] != null && mnObj[ResourceStringDecoder.baj(4144)] != null && mnObj[ResourceStringDecoder.baj(4144)].ToString() != ResourceStringDecoder.baj(4148) && mnObj[ResourceStringDecoder.baj(4144)].ToString() != ResourceStringDecoder.baj(4152))
+                    if (mnObj[ResourceStringDecoder.Decode(4140)] != null && mnObj[ResourceStringDecoder.Decode(4144)] != null && mnObj[ResourceStringDecoder.Decode(4144)].ToString() != ResourceStringDecoder.Decode(4148) && mnObj[ResourceStringDecoder.Decode(4144)].ToString() != ResourceStringDecoder.Decode(4152))
                     {
                         // Adapters rejected by the caption checks are not dropped. They still
                         // enter als and blockedIds but are listed in htSouse, so they can never be
                         // chosen.
                         bool bUse = true;
-                        if (mnObj[ResourceStringDecoder.baj(4164)] != null && mnObj[ResourceStringDecoder.baj(4164)].ToString() == ResourceStringDecoder.baj(4168))
+                        if (mnObj[ResourceStringDecoder.Decode(4164)] != null && mnObj[ResourceStringDecoder.Decode(4164)].ToString() == ResourceStringDecoder.Decode(4168))
                             bUse = false;
                         if (bUse )
                         {
-                            if (mnObj[ResourceStringDecoder.baj(4164)] != null)
+                            if (mnObj[ResourceStringDecoder.Decode(4164)] != null)
                             {
-                                string sCaption = mnObj[ResourceStringDecoder.baj(4164)].ToString().ToUpper();
-                                if (sCaption.IndexOf(ResourceStringDecoder.baj(4172)) >= 0 || sCaption.IndexOf(ResourceStringDecoder.baj(4176)) >= 0)
+                                string sCaption = mnObj[ResourceStringDecoder.Decode(4164)].ToString().ToUpper();
+                                if (sCaption.IndexOf(ResourceStringDecoder.Decode(4172)) >= 0 || sCaption.IndexOf(ResourceStringDecoder.Decode(4176)) >= 0)
                                     bUse = false;
                             }
                         }
-                        als.Add(mnObj[ResourceStringDecoder.baj(4140)].ToString());
+                        als.Add(mnObj[ResourceStringDecoder.Decode(4140)].ToString());
                         // Without a non-empty description an adapter has no dicDesc entry, so the
                         // matching below skips it.
-                        if (mnObj[ResourceStringDecoder.baj(4088)] != null && mnObj[ResourceStringDecoder.baj(4088)].ToString().Trim().Length > 0)
+                        if (mnObj[ResourceStringDecoder.Decode(4088)] != null && mnObj[ResourceStringDecoder.Decode(4088)].ToString().Trim().Length > 0)
                         {
-                            dicDesc[mnObj[ResourceStringDecoder.baj(4140)].ToString()] = mnObj[ResourceStringDecoder.baj(4088)].ToString().Trim();
+                            dicDesc[mnObj[ResourceStringDecoder.Decode(4140)].ToString()] = mnObj[ResourceStringDecoder.Decode(4088)].ToString().Trim();
                             if (!bUse)
-                                htSouse.Add(mnObj[ResourceStringDecoder.baj(4140)].ToString(), mnObj[ResourceStringDecoder.baj(4140)].ToString());
+                                htSouse.Add(mnObj[ResourceStringDecoder.Decode(4140)].ToString(), mnObj[ResourceStringDecoder.Decode(4140)].ToString());
                         }
                     }
                 }
 
-                mcSearcher = new ManagementObjectSearcher(ResourceStringDecoder.baj(4156));
+                mcSearcher = new ManagementObjectSearcher(ResourceStringDecoder.Decode(4156));
                 ManagementObjectCollection mnObjPnPEntity= mcSearcher.Get();
                 // The outer loop follows the order adapters were found in the first query, so the
                 // first eligible adapter in that order wins. The second collection is enumerated
@@ -142,16 +142,16 @@ namespace App.Licensing
                 {
                     foreach (ManagementObject mnPEntity in mnObjPnPEntity)
                     {
-                        if (mnPEntity[ResourceStringDecoder.baj(4160)] != null)
+                        if (mnPEntity[ResourceStringDecoder.Decode(4160)] != null)
                         {
-                            string sTempID = mnPEntity[ResourceStringDecoder.baj(4160)].ToString();
+                            string sTempID = mnPEntity[ResourceStringDecoder.Decode(4160)].ToString();
                             if (sTempID == sID && dicDesc.ContainsKey(sTempID))
                             {
                                 // Indexes 3 and 11 must exist in the result. A shorter array
                                 // throws, and the outer catch ends the whole scan.
-                                byte[] brs = ResourceStringDecoder.bag(Encoding.Unicode.GetBytes(dicDesc[sTempID]));
-                                string sDeviceID = brs[3].ToString(ResourceStringDecoder.baj(4044)); 
-                                sDeviceID += brs[11].ToString(ResourceStringDecoder.baj(4044));
+                                byte[] brs = ResourceStringDecoder.TransformBytes(Encoding.Unicode.GetBytes(dicDesc[sTempID]));
+                                string sDeviceID = brs[3].ToString(ResourceStringDecoder.Decode(4044)); 
+                                sDeviceID += brs[11].ToString(ResourceStringDecoder.Decode(4044));
                                 blockedIds.Add(sDeviceID, sDeviceID);
                                 // Only the first matching adapter not flagged in htSouse is kept.
                                 // Later matches are still added to blockedIds.
@@ -183,7 +183,7 @@ namespace App.Licensing
                 try
                 {
                     string sOSPhysicalDriveName = string.Empty;
-                    ManagementClass deviceClass = new ManagementClass(ResourceStringDecoder.baj(4180));
+                    ManagementClass deviceClass = new ManagementClass(ResourceStringDecoder.Decode(4180));
                     ManagementObjectCollection collection = deviceClass.GetInstances();
                     foreach (ManagementObject device in collection)
                     {
@@ -194,16 +194,16 @@ namespace App.Licensing
                             // The empty-name check makes the scan stop at the first device whose
                             // name survives the filters below. A rejected candidate is reset to
                             // empty so the next device is tried.
-                            if (sOSPhysicalDriveName == string.Empty && device.Properties[ResourceStringDecoder.baj(4184)] != null && device.Properties[ResourceStringDecoder.baj(4184)].Value != null)
+                            if (sOSPhysicalDriveName == string.Empty && device.Properties[ResourceStringDecoder.Decode(4184)] != null && device.Properties[ResourceStringDecoder.Decode(4184)].Value != null)
                             {
-                                sOSPhysicalDriveName = device.Properties[ResourceStringDecoder.baj(4184)].Value.ToString();
-                                if (sOSPhysicalDriveName.Length > 0 && sOSPhysicalDriveName.IndexOf(ResourceStringDecoder.baj(4188)) >= 0)
+                                sOSPhysicalDriveName = device.Properties[ResourceStringDecoder.Decode(4184)].Value.ToString();
+                                if (sOSPhysicalDriveName.Length > 0 && sOSPhysicalDriveName.IndexOf(ResourceStringDecoder.Decode(4188)) >= 0)
                                     sOSPhysicalDriveName = "";
-                                if (device.Properties[ResourceStringDecoder.baj(4144)] != null && device.Properties[ResourceStringDecoder.baj(4144)].Value != null)
+                                if (device.Properties[ResourceStringDecoder.Decode(4144)] != null && device.Properties[ResourceStringDecoder.Decode(4144)].Value != null)
                                 {
-                                    if (device.Properties[ResourceStringDecoder.baj(4144)].Value.ToString() == ResourceStringDecoder.baj(4148))
+                                    if (device.Properties[ResourceStringDecoder.Decode(4144)].Value.ToString() == ResourceStringDecoder.Decode(4148))
                                         sOSPhysicalDriveName = "";
-                                    if (device.Properties[ResourceStringDecoder.baj(4144)].Value.ToString() == ResourceStringDecoder.baj(4152))
+                                    if (device.Properties[ResourceStringDecoder.Decode(4144)].Value.ToString() == ResourceStringDecoder.Decode(4152))
                                         sOSPhysicalDriveName = "";
                                 }
                                 if (sOSPhysicalDriveName.Length == 0)
@@ -256,7 +256,7 @@ namespace App.Licensing
                     NativeRecord adapterInfo;
                     adapterInfo = (NativeRecord)System.Runtime.InteropServices.Marshal.PtrToStructure(ptrCurAdapter, typeof(NativeRecord));
                     for (int i = 0; i < adapterInfo.Timestamp; i++)//Format MAC Hardware Address
-                        GetHardDriverID += adapterInfo.Checksum[i].ToString(ResourceStringDecoder.baj(4044));
+                        GetHardDriverID += adapterInfo.Checksum[i].ToString(ResourceStringDecoder.Decode(4044));
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrAdaptersInfo);
                 }
                 else
@@ -337,7 +337,7 @@ namespace App.Licensing
 				// caught here and reach the caller. Only the field parsing below turns errors into
 				// false.
 				byte[] cipherBytes=Convert.FromBase64String(s);
-				SymmetricAlgorithm algorithm = ResourceStringDecoder.baf();
+				SymmetricAlgorithm algorithm = ResourceStringDecoder.CreateCipher();
 				algorithm.Mode=CipherMode.CBC;
 				ICryptoTransform transform=algorithm.CreateDecryptor(key,iv);
 				MemoryStream memoryStream=new MemoryStream();
@@ -402,7 +402,7 @@ namespace App.Licensing
 			{
 				// Only the exact text AppendValue writes for true gives true. Anything else,
 				// including an empty or garbled value, is false.
-				if (s==ResourceStringDecoder.baj(2800))
+				if (s==ResourceStringDecoder.Decode(2800))
 					return true;
 				return false;
 			}
@@ -467,7 +467,7 @@ namespace App.Licensing
                 AppendField(EncryptedLicenseProvider.MessageTokens.NotesTag); AppendValue(Notes);
 
 				byte[] plainBytes=Encoding.Unicode.GetBytes(serializedPayload);
-				SymmetricAlgorithm algorithm = ResourceStringDecoder.baf();
+				SymmetricAlgorithm algorithm = ResourceStringDecoder.CreateCipher();
 				algorithm.Mode=CipherMode.CBC;
 				ICryptoTransform transform=algorithm.CreateEncryptor(key,iv);
 				MemoryStream memoryStream=new MemoryStream();
@@ -487,12 +487,12 @@ namespace App.Licensing
                 // The separator goes only between entries, so the payload starts with a tag and
                 // the tag/value pairs line up for Decrypt.
                 if (this.serializedPayload.Length>0)
-                    this.serializedPayload += ResourceStringDecoder.baj(1292);
+                    this.serializedPayload += ResourceStringDecoder.Decode(1292);
                 this.serializedPayload += s;
             }
             internal void AppendValue(object o)
             {
-                serializedPayload += ResourceStringDecoder.baj(1292);
+                serializedPayload += ResourceStringDecoder.Decode(1292);
                 // Only int, DateTime, ulong, string and bool are accepted. Any other type, or
                 // null, throws.
                 if (o is int)
@@ -502,7 +502,7 @@ namespace App.Licensing
                 {
                     // For a record to read back, this must give the fixed-width year-month-day
                     // text that ParseDate slices by position.
-                    serializedPayload += ((DateTime)o).Year.ToString(ResourceStringDecoder.baj(4316)) + ((DateTime)o).Month.ToString(ResourceStringDecoder.baj(4320)) + ((DateTime)o).Day.ToString(ResourceStringDecoder.baj(4320));
+                    serializedPayload += ((DateTime)o).Year.ToString(ResourceStringDecoder.Decode(4316)) + ((DateTime)o).Month.ToString(ResourceStringDecoder.Decode(4320)) + ((DateTime)o).Day.ToString(ResourceStringDecoder.Decode(4320));
                 }else if (o is ulong)
                 {
                     serializedPayload += ((ulong)o).ToString();
@@ -514,12 +514,12 @@ namespace App.Licensing
                 }else if (o is bool)
                 {
                     if ((bool)o==true)
-                        serializedPayload += ResourceStringDecoder.baj(2800);
+                        serializedPayload += ResourceStringDecoder.Decode(2800);
                     else
-                        serializedPayload += ResourceStringDecoder.baj(596);
+                        serializedPayload += ResourceStringDecoder.Decode(596);
                 }
                 else
-                    throw new Exception(ResourceStringDecoder.baj(4324));
+                    throw new Exception(ResourceStringDecoder.Decode(4324));
             }
 		}
 
@@ -547,7 +547,7 @@ namespace App.Licensing
 			internal bool AllowMigration=true;
 			internal bool StrictMode;
 			internal bool AllowDowngrade;
-			internal string ProductName = ResourceStringDecoder.baj(4328);
+			internal string ProductName = ResourceStringDecoder.Decode(4328);
 			internal bool RequireSignature;
 			internal int ReminderDays = 28;
 			internal string DefaultProductName = EncryptedLicenseProvider.MessageTokens.ProductNameTag;
@@ -586,22 +586,22 @@ namespace App.Licensing
 			internal bool AllowRemote=true;
 			internal bool AllowEmulation=true;
 			internal bool AllowDebug=true;
-			internal string SupportUrl = ResourceStringDecoder.baj(4332);
-			internal string PurchaseUrl = ResourceStringDecoder.baj(4336);
-			internal string ActivationUrl = ResourceStringDecoder.baj(4340);
-			internal string RenewalUrl = ResourceStringDecoder.baj(4344);
-			internal string ValidationUrl = ResourceStringDecoder.baj(4348);
-			internal string ContactPhone = ResourceStringDecoder.baj(4352);
-			internal string BillingUrl = ResourceStringDecoder.baj(4356);
-			internal string PrivacyUrl = ResourceStringDecoder.baj(4360);
-			internal string TermsUrl = ResourceStringDecoder.baj(4364);
-			internal string HelpUrl = ResourceStringDecoder.baj(4368);
-			internal string DownloadUrl = ResourceStringDecoder.baj(4372);
+			internal string SupportUrl = ResourceStringDecoder.Decode(4332);
+			internal string PurchaseUrl = ResourceStringDecoder.Decode(4336);
+			internal string ActivationUrl = ResourceStringDecoder.Decode(4340);
+			internal string RenewalUrl = ResourceStringDecoder.Decode(4344);
+			internal string ValidationUrl = ResourceStringDecoder.Decode(4348);
+			internal string ContactPhone = ResourceStringDecoder.Decode(4352);
+			internal string BillingUrl = ResourceStringDecoder.Decode(4356);
+			internal string PrivacyUrl = ResourceStringDecoder.Decode(4360);
+			internal string TermsUrl = ResourceStringDecoder.Decode(4364);
+			internal string HelpUrl = ResourceStringDecoder.Decode(4368);
+			internal string DownloadUrl = ResourceStringDecoder.Decode(4372);
 			internal bool AllowUpdates=true;
 			internal int UpdateIntervalDays=90;
 			internal string LastError = "";
 			internal static KeyHolder Validator;
-			internal string Signature = ResourceStringDecoder.baj(4376);
+			internal string Signature = ResourceStringDecoder.Decode(4376);
 			internal Hashtable Properties = new Hashtable();
 			public ResourceDecryptor()
 			{
@@ -622,7 +622,7 @@ namespace App.Licensing
                     byte[] signature = br.ReadBytes(br.ReadInt32());
                     byte[] data = br.ReadBytes((int)(ms.Length - 4 - signature.Length));
                     br.Close();
-                    if (EncryptedLicenseProvider.VerifySignature(EncryptedLicenseProvider.LoadRsaKey(ResourceStringDecoder.baj(4028), 2048), data, signature) == true)                    
+                    if (EncryptedLicenseProvider.VerifySignature(EncryptedLicenseProvider.LoadRsaKey(ResourceStringDecoder.Decode(4028), 2048), data, signature) == true)                    
                         return true;                    
                     return false;
                 }catch{

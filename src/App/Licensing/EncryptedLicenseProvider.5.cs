@@ -38,13 +38,13 @@ namespace App.Licensing
 						// filled. Verification still runs with it, and a throw there yields false.
 						if (Validator == null)
 						{
-							using (BinaryReader binaryReader2 = new BinaryReader(typeof(ResourceDecryptor).Assembly.GetManifestResourceStream(ResourceStringDecoder.baj(4380))))
+							using (BinaryReader binaryReader2 = new BinaryReader(typeof(ResourceDecryptor).Assembly.GetManifestResourceStream(ResourceStringDecoder.Decode(4380))))
 							{
 								binaryReader2.BaseStream.Position = 0L;
 								byte[] bytes = binaryReader2.ReadBytes((int)binaryReader2.BaseStream.Length);
 								byte[] key = new byte[32]; // placeholder key
 								byte[] rgbIV = new byte[16]; // placeholder IV
-								symmetricAlgorithm = ResourceStringDecoder.baf();
+								symmetricAlgorithm = ResourceStringDecoder.CreateCipher();
 								symmetricAlgorithm.Mode = CipherMode.CBC;
 								transform = symmetricAlgorithm.CreateDecryptor(key, rgbIV);
 								stream = new MemoryStream();
@@ -150,291 +150,291 @@ namespace App.Licensing
 							KeyIndexTable.bnn = new Dictionary<string, int>(72)
 							{
 								{
-									ResourceStringDecoder.baj(4384),
+									ResourceStringDecoder.Decode(4384),
 									0
 								},
 								{
-									ResourceStringDecoder.baj(4388),
+									ResourceStringDecoder.Decode(4388),
 									1
 								},
 								{
-									ResourceStringDecoder.baj(4392),
+									ResourceStringDecoder.Decode(4392),
 									2
 								},
 								{
-									ResourceStringDecoder.baj(4396),
+									ResourceStringDecoder.Decode(4396),
 									3
 								},
 								{
-									ResourceStringDecoder.baj(4400),
+									ResourceStringDecoder.Decode(4400),
 									4
 								},
 								{
-									ResourceStringDecoder.baj(4404),
+									ResourceStringDecoder.Decode(4404),
 									5
 								},
 								{
-									ResourceStringDecoder.baj(4408),
+									ResourceStringDecoder.Decode(4408),
 									6
 								},
 								{
-									ResourceStringDecoder.baj(4412),
+									ResourceStringDecoder.Decode(4412),
 									7
 								},
 								{
-									ResourceStringDecoder.baj(4416),
+									ResourceStringDecoder.Decode(4416),
 									8
 								},
 								{
-									ResourceStringDecoder.baj(4420),
+									ResourceStringDecoder.Decode(4420),
 									9
 								},
 								{
-									ResourceStringDecoder.baj(4424),
+									ResourceStringDecoder.Decode(4424),
 									10
 								},
 								{
-									ResourceStringDecoder.baj(4428),
+									ResourceStringDecoder.Decode(4428),
 									11
 								},
 								{
-									ResourceStringDecoder.baj(4432),
+									ResourceStringDecoder.Decode(4432),
 									12
 								},
 								{
-									ResourceStringDecoder.baj(4436),
+									ResourceStringDecoder.Decode(4436),
 									13
 								},
 								{
-									ResourceStringDecoder.baj(4440),
+									ResourceStringDecoder.Decode(4440),
 									14
 								},
 								{
-									ResourceStringDecoder.baj(4444),
+									ResourceStringDecoder.Decode(4444),
 									15
 								},
 								{
-									ResourceStringDecoder.baj(4448),
+									ResourceStringDecoder.Decode(4448),
 									16
 								},
 								{
-									ResourceStringDecoder.baj(4452),
+									ResourceStringDecoder.Decode(4452),
 									17
 								},
 								{
-									ResourceStringDecoder.baj(4456),
+									ResourceStringDecoder.Decode(4456),
 									18
 								},
 								{
-									ResourceStringDecoder.baj(4460),
+									ResourceStringDecoder.Decode(4460),
 									19
 								},
 								{
-									ResourceStringDecoder.baj(4464),
+									ResourceStringDecoder.Decode(4464),
 									20
 								},
 								{
-									ResourceStringDecoder.baj(4468),
+									ResourceStringDecoder.Decode(4468),
 									21
 								},
 								{
-									ResourceStringDecoder.baj(4472),
+									ResourceStringDecoder.Decode(4472),
 									22
 								},
 								{
-									ResourceStringDecoder.baj(4476),
+									ResourceStringDecoder.Decode(4476),
 									23
 								},
 								{
-									ResourceStringDecoder.baj(4480),
+									ResourceStringDecoder.Decode(4480),
 									24
 								},
 								{
-									ResourceStringDecoder.baj(4484),
+									ResourceStringDecoder.Decode(4484),
 									25
 								},
 								{
-									ResourceStringDecoder.baj(4488),
+									ResourceStringDecoder.Decode(4488),
 									26
 								},
 								{
-									ResourceStringDecoder.baj(4492),
+									ResourceStringDecoder.Decode(4492),
 									27
 								},
 								{
-									ResourceStringDecoder.baj(4496),
+									ResourceStringDecoder.Decode(4496),
 									28
 								},
 								{
-									ResourceStringDecoder.baj(4500),
+									ResourceStringDecoder.Decode(4500),
 									29
 								},
 								{
-									ResourceStringDecoder.baj(4504),
+									ResourceStringDecoder.Decode(4504),
 									30
 								},
 								{
-									ResourceStringDecoder.baj(4508),
+									ResourceStringDecoder.Decode(4508),
 									31
 								},
 								{
-									ResourceStringDecoder.baj(4512),
+									ResourceStringDecoder.Decode(4512),
 									32
 								},
 								{
-									ResourceStringDecoder.baj(4516),
+									ResourceStringDecoder.Decode(4516),
 									33
 								},
 								{
-									ResourceStringDecoder.baj(4520),
+									ResourceStringDecoder.Decode(4520),
 									34
 								},
 								{
-									ResourceStringDecoder.baj(4524),
+									ResourceStringDecoder.Decode(4524),
 									35
 								},
 								{
-									ResourceStringDecoder.baj(4528),
+									ResourceStringDecoder.Decode(4528),
 									36
 								},
 								{
-									ResourceStringDecoder.baj(4532),
+									ResourceStringDecoder.Decode(4532),
 									37
 								},
 								{
-									ResourceStringDecoder.baj(4536),
+									ResourceStringDecoder.Decode(4536),
 									38
 								},
 								{
-									ResourceStringDecoder.baj(4540),
+									ResourceStringDecoder.Decode(4540),
 									39
 								},
 								{
-									ResourceStringDecoder.baj(4544),
+									ResourceStringDecoder.Decode(4544),
 									40
 								},
 								{
-									ResourceStringDecoder.baj(4548),
+									ResourceStringDecoder.Decode(4548),
 									41
 								},
 								{
-									ResourceStringDecoder.baj(4552),
+									ResourceStringDecoder.Decode(4552),
 									42
 								},
 								{
-									ResourceStringDecoder.baj(4556),
+									ResourceStringDecoder.Decode(4556),
 									43
 								},
 								{
-									ResourceStringDecoder.baj(4560),
+									ResourceStringDecoder.Decode(4560),
 									44
 								},
 								{
-									ResourceStringDecoder.baj(4564),
+									ResourceStringDecoder.Decode(4564),
 									45
 								},
 								{
-									ResourceStringDecoder.baj(4568),
+									ResourceStringDecoder.Decode(4568),
 									46
 								},
 								{
-									ResourceStringDecoder.baj(4572),
+									ResourceStringDecoder.Decode(4572),
 									47
 								},
 								{
-									ResourceStringDecoder.baj(4576),
+									ResourceStringDecoder.Decode(4576),
 									48
 								},
 								{
-									ResourceStringDecoder.baj(4580),
+									ResourceStringDecoder.Decode(4580),
 									49
 								},
 								{
-									ResourceStringDecoder.baj(4584),
+									ResourceStringDecoder.Decode(4584),
 									50
 								},
 								{
-									ResourceStringDecoder.baj(4588),
+									ResourceStringDecoder.Decode(4588),
 									51
 								},
 								{
-									ResourceStringDecoder.baj(4592),
+									ResourceStringDecoder.Decode(4592),
 									52
 								},
 								{
-									ResourceStringDecoder.baj(4596),
+									ResourceStringDecoder.Decode(4596),
 									53
 								},
 								{
-									ResourceStringDecoder.baj(4600),
+									ResourceStringDecoder.Decode(4600),
 									54
 								},
 								{
-									ResourceStringDecoder.baj(4604),
+									ResourceStringDecoder.Decode(4604),
 									55
 								},
 								{
-									ResourceStringDecoder.baj(4608),
+									ResourceStringDecoder.Decode(4608),
 									56
 								},
 								{
-									ResourceStringDecoder.baj(4612),
+									ResourceStringDecoder.Decode(4612),
 									57
 								},
 								{
-									ResourceStringDecoder.baj(4616),
+									ResourceStringDecoder.Decode(4616),
 									58
 								},
 								{
-									ResourceStringDecoder.baj(4620),
+									ResourceStringDecoder.Decode(4620),
 									59
 								},
 								{
-									ResourceStringDecoder.baj(4624),
+									ResourceStringDecoder.Decode(4624),
 									60
 								},
 								{
-									ResourceStringDecoder.baj(4628),
+									ResourceStringDecoder.Decode(4628),
 									61
 								},
 								{
-									ResourceStringDecoder.baj(4632),
+									ResourceStringDecoder.Decode(4632),
 									62
 								},
 								{
-									ResourceStringDecoder.baj(4636),
+									ResourceStringDecoder.Decode(4636),
 									63
 								},
 								{
-									ResourceStringDecoder.baj(4640),
+									ResourceStringDecoder.Decode(4640),
 									64
 								},
 								{
-									ResourceStringDecoder.baj(4644),
+									ResourceStringDecoder.Decode(4644),
 									65
 								},
 								{
-									ResourceStringDecoder.baj(4648),
+									ResourceStringDecoder.Decode(4648),
 									66
 								},
 								{
-									ResourceStringDecoder.baj(4652),
+									ResourceStringDecoder.Decode(4652),
 									67
 								},
 								{
-									ResourceStringDecoder.baj(4656),
+									ResourceStringDecoder.Decode(4656),
 									68
 								},
 								{
-									ResourceStringDecoder.baj(4660),
+									ResourceStringDecoder.Decode(4660),
 									69
 								},
 								{
-									ResourceStringDecoder.baj(4664),
+									ResourceStringDecoder.Decode(4664),
 									70
 								},
 								{
-									ResourceStringDecoder.baj(4668),
+									ResourceStringDecoder.Decode(4668),
 									71
 								}
 							};
@@ -671,7 +671,7 @@ namespace App.Licensing
 							string[] array3 = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]).Split(new char[1] { '|' });
 							for (int j = 0; j < array3.Length / 2; j++)
 							{
-								Properties.Add(array3[j * 2].Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292)), array3[j * 2 + 1].Replace(ResourceStringDecoder.baj(4672), ResourceStringDecoder.baj(1292)));
+								Properties.Add(array3[j * 2].Replace(ResourceStringDecoder.Decode(4672), ResourceStringDecoder.Decode(1292)), array3[j * 2 + 1].Replace(ResourceStringDecoder.Decode(4672), ResourceStringDecoder.Decode(1292)));
 							}
 							continue;
 						}

@@ -26,7 +26,7 @@ namespace App.Licensing
 		{
 			internal bool IsExpectedKey(string e)
 			{
-				if (e == ResourceStringDecoder.DecodeString(2800))
+				if (e == ResourceStringDecoder.Decode(2800))
 				{
 					return true;
 				}
@@ -129,13 +129,13 @@ namespace App.Licensing
 			[return: XmlElement(DataType = "base64Binary")]
 			public byte[] Activate([XmlElement(DataType = "base64Binary")] byte[] license)
 			{
-				object[] array = Invoke(ResourceStringDecoder.DecodeString(4676), new object[1] { license });
+				object[] array = Invoke(ResourceStringDecoder.Decode(4676), new object[1] { license });
 				return (byte[])array[0];
 			}
 
 			public IAsyncResult BeginActivate(byte[] e, AsyncCallback x, object y)
 			{
-				return BeginInvoke(ResourceStringDecoder.DecodeString(4676), new object[1] { e }, x, y);
+				return BeginInvoke(ResourceStringDecoder.Decode(4676), new object[1] { e }, x, y);
 			}
 
 			public byte[] EndActivate(IAsyncResult e)
@@ -155,7 +155,7 @@ namespace App.Licensing
 				{
 					onActivateCompleted = OnActivateOperationCompleted;
 				}
-				InvokeAsync(ResourceStringDecoder.DecodeString(4676), new object[1] { e }, onActivateCompleted, x);
+				InvokeAsync(ResourceStringDecoder.Decode(4676), new object[1] { e }, onActivateCompleted, x);
 			}
 
 			private void OnActivateOperationCompleted(object e)

@@ -493,14 +493,14 @@ namespace App.Licensing
 
                             // Each call returns true when the element matched its name and was
                             // stored. Order does not matter because each name is tried in turn.
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.baj(4680), ref Modulus)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.baj(4684), ref Exponent)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.baj(1248), ref PrimeP)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.baj(1044), ref PrimeQ)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.baj(4688), ref ExponentP)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.baj(4692), ref ExponentQ)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.baj(4696), ref CrtCoefficient)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.baj(1032), ref PrivateExponent)) continue;
+                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4680), ref Modulus)) continue;
+                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4684), ref Exponent)) continue;
+                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1248), ref PrimeP)) continue;
+                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1044), ref PrimeQ)) continue;
+                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4688), ref ExponentP)) continue;
+                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4692), ref ExponentQ)) continue;
+                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4696), ref CrtCoefficient)) continue;
+                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1032), ref PrivateExponent)) continue;
 
                             // Unrecognised elements are read and discarded.
                             reader.ReadString();

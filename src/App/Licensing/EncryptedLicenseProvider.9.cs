@@ -247,8 +247,8 @@ namespace App.Licensing
                 try
                 {
                     RegistryKey bhkey = Registry.CurrentUser.CreateSubKey(
-                        (rp ?? MessageTokens.LicenseField01) + name + ResourceStringDecoder.GetString(524));
-                    bhkey.SetValue(ResourceStringDecoder.GetString(2800), data);
+                        (rp ?? MessageTokens.LicenseField01) + name + ResourceStringDecoder.Decode(524));
+                    bhkey.SetValue(ResourceStringDecoder.Decode(2800), data);
                     bhkey.Close();
                 }
                 catch { }

@@ -239,7 +239,7 @@ namespace App.Licensing
             byte[] machineKey = Encoding.Unicode.GetBytes(BuildAlternateLicenseKey(true, true, true, true, true, true, true));
 
             string prefix = GetKeyPrefix();
-            if (prefix != null && prefix.Length > 0 && prefix != App.Resources.ResourceStringDecoder.GetString(3976))
+            if (prefix != null && prefix.Length > 0 && prefix != App.Resources.ResourceStringDecoder.Decode(3976))
                 machineKey = Encoding.Unicode.GetBytes(prefix);
 
             byte[] pwd_len = BitConverter.GetBytes(password.Length);
@@ -450,7 +450,7 @@ namespace App.Licensing
             byte[] machineKey = Encoding.Unicode.GetBytes(BuildAlternateLicenseKey(true, true, true, true, true, true, true));
 
             string prefix = GetKeyPrefix();
-            if (prefix != null && prefix.Length > 0 && prefix != App.Resources.ResourceStringDecoder.GetString(3976))
+            if (prefix != null && prefix.Length > 0 && prefix != App.Resources.ResourceStringDecoder.Decode(3976))
                 machineKey = Encoding.Unicode.GetBytes(prefix);
             
             byte[] machineName = Encoding.Unicode.GetBytes(Environment.MachineName);
@@ -744,9 +744,9 @@ namespace App.Licensing
                 // The three keys are written joined by resource string 524. Notes holds Base64 of
                 // UTF-16 text, matching how both fields are read back above.
                 f_boot_info.CustomerEmail = cachedKeyPrimary +
-                    App.Resources.ResourceStringDecoder.GetString(524) +
+                    App.Resources.ResourceStringDecoder.Decode(524) +
                     cachedKeySecondary +
-                    App.Resources.ResourceStringDecoder.GetString(524) +
+                    App.Resources.ResourceStringDecoder.Decode(524) +
                     cachedKeyTertiary;
                 f_boot_info.Notes = Convert.ToBase64String(
                     Encoding.Unicode.GetBytes(presetId));
@@ -999,7 +999,7 @@ namespace App.Licensing
                         // key prefix. This only counts when the prefix differs from resource
                         // string 3976.
                         pid = GetKeyPrefix();
-                        if (boot_data.DefaultProductName == pid && pid != App.Resources.ResourceStringDecoder.GetString(3976))
+                        if (boot_data.DefaultProductName == pid && pid != App.Resources.ResourceStringDecoder.Decode(3976))
                             diff_cnt = 0;
                     }
                 }
@@ -1050,7 +1050,7 @@ namespace App.Licensing
             // LicenseField03.
             string
                 sLoaderName = loader_name +
-                    App.Resources.ResourceStringDecoder.GetString(524);
+                    App.Resources.ResourceStringDecoder.Decode(524);
             RegistryKey rkey = null;
             rkey = Registry.CurrentUser;
             RegistryKey bhkey = null;
@@ -1079,7 +1079,7 @@ namespace App.Licensing
                 LicenseData fst = new LicenseData();
                 fst.Decrypt(
                     (string)bhkey.GetValue(
-                        App.Resources.ResourceStringDecoder.GetString(2800)),
+                        App.Resources.ResourceStringDecoder.Decode(2800)),
                     EntropyPrimary,
                     EntropySecondary);
 
@@ -1162,8 +1162,8 @@ namespace App.Licensing
                     // Only ready drives whose format matches string 3980 are scanned. Their
                     // upper-cased type must also match string 3984.
                     if (drinf.IsReady &&
-                        drinf.DriveFormat == App.Resources.ResourceStringDecoder.GetString(3980) &&
-                        drinf.DriveType.ToString().ToUpper() == App.Resources.ResourceStringDecoder.GetString(3984))
+                        drinf.DriveFormat == App.Resources.ResourceStringDecoder.Decode(3980) &&
+                        drinf.DriveType.ToString().ToUpper() == App.Resources.ResourceStringDecoder.Decode(3984))
                         ScanDriveForLicense(drinf.Name, lname, drvcode, ref boot_info);
                 }
                 catch { }
@@ -1188,7 +1188,7 @@ namespace App.Licensing
                 #endregion
                 string[] dirs = Directory.GetDirectories(rp,
                     Encoding.ASCII.GetString(new byte[] { dr_letter }) + 
-                    App.Resources.ResourceStringDecoder.GetString(764));
+                    App.Resources.ResourceStringDecoder.Decode(764));
                 if (dirs != null && dirs.Length > 0)
                 {
                     try

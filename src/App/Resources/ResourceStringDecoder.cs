@@ -12,13 +12,7 @@ namespace App.Resources
 			return "";
 		}
 
-		internal static string GetString(int id) => Decode(id);
-
-		internal static string DecodeString(int id) => Decode(id);
-
-		internal static string baj(int id) => Decode(id);
-
-		internal static bool bah(int id)
+		internal static bool DecodeFlag(int id)
 		{
 			return false;
 		}
@@ -32,14 +26,10 @@ namespace App.Resources
 				return md5.ComputeHash(data);
 		}
 
-		internal static byte[] bag(byte[] data) => TransformBytes(data);
-
 		internal static SymmetricAlgorithm CreateCipher()
 		{
 			return new RijndaelManaged();
 		}
-
-		internal static SymmetricAlgorithm baf() => CreateCipher();
 
 		internal static string GetAssemblyLocation(Assembly assembly)
 		{
