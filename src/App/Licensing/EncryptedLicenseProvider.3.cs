@@ -113,7 +113,7 @@ namespace App.Licensing {
       return holder;
     }
     internal static bool VerifySignature(KeyHolder holder, byte[] data, byte[] signature) {
-      return holder.CCDJBDCONJNPDBLHLJEDMOHBAIOBEBNONNCN(data, signature);
+      return holder.VerifySignature(data, signature);
     }
     internal static byte[] ReadFileBytes(string path) {
       byte[] buffer;

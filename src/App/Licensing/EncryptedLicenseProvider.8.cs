@@ -493,14 +493,14 @@ namespace App.Licensing
 
                             // Each call returns true when the element matched its name and was
                             // stored. Order does not matter because each name is tried in turn.
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4680), ref Modulus)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4684), ref Exponent)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1248), ref PrimeP)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1044), ref PrimeQ)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4688), ref ExponentP)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4692), ref ExponentQ)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4696), ref CrtCoefficient)) continue;
-                            if (HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1032), ref PrivateExponent)) continue;
+                            if (TryReadElement(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4680), ref Modulus)) continue;
+                            if (TryReadElement(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4684), ref Exponent)) continue;
+                            if (TryReadElement(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1248), ref PrimeP)) continue;
+                            if (TryReadElement(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1044), ref PrimeQ)) continue;
+                            if (TryReadElement(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4688), ref ExponentP)) continue;
+                            if (TryReadElement(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4692), ref ExponentQ)) continue;
+                            if (TryReadElement(reader, elementName, App.Resources.ResourceStringDecoder.Decode(4696), ref CrtCoefficient)) continue;
+                            if (TryReadElement(reader, elementName, App.Resources.ResourceStringDecoder.Decode(1032), ref PrivateExponent)) continue;
 
                             // Unrecognised elements are read and discarded.
                             reader.ReadString();
@@ -530,18 +530,18 @@ namespace App.Licensing
             {
                 System.Security.Cryptography.RSAParameters result = new System.Security.Cryptography.RSAParameters();
                 // Precondition: Modulus and Exponent must be loaded.
-                result.Modulus = Modulus.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-                result.Exponent = Exponent.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
+                result.Modulus = Modulus.GetBytes();
+                result.Exponent = Exponent.GetBytes();
                 if (includePrivateParameters)
                 {
                     // Precondition: all private parts must be loaded. On a public-only key the
                     // first null field fails here.
-                    result.P = PrimeP.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-                    result.Q = PrimeQ.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-                    result.DP = ExponentP.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-                    result.DQ = ExponentQ.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-                    result.InverseQ = CrtCoefficient.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
-                    result.D = PrivateExponent.EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB();
+                    result.P = PrimeP.GetBytes();
+                    result.Q = PrimeQ.GetBytes();
+                    result.DP = ExponentP.GetBytes();
+                    result.DQ = ExponentQ.GetBytes();
+                    result.InverseQ = CrtCoefficient.GetBytes();
+                    result.D = PrivateExponent.GetBytes();
 
                 }
                 return result;

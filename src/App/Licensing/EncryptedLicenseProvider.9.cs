@@ -363,7 +363,7 @@ namespace App.Licensing
                 this.bytes = bytes;
             }
 
-            internal byte[] EADDGPKNIDHOKMCKGDIHEJBOLNNAABAAMHEB()
+            internal byte[] GetBytes()
             {
                 return bytes;
             }
@@ -375,7 +375,7 @@ namespace App.Licensing
             /// True when signature is the PKCS#1 v1.5 SHA-1 signature of data under the public
             /// key; false on any other signature.
             /// </summary>
-            internal bool CCDJBDCONJNPDBLHLJEDMOHBAIOBEBNONNCN(byte[] data, byte[] signature)
+            internal bool VerifySignature(byte[] data, byte[] signature)
             {
                 try
                 {
@@ -392,7 +392,7 @@ namespace App.Licensing
                 }
             }
 
-            private bool HHOKOEGPFHLDLODNICKENNPDMNAMNLOMBNBJ(XmlTextReader reader, string elementName, string name, ref BigNumber field)
+            private bool TryReadElement(XmlTextReader reader, string elementName, string name, ref BigNumber field)
             {
                 if (elementName != name)
                     return false;
