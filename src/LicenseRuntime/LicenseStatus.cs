@@ -92,7 +92,7 @@ namespace LicenseRuntime
 						// A missing license gets a new record, so the text can still be saved.
 						if (data == null) data = new EncryptedLicenseProvider.LicenseData();
 						data.CustomerName = text.Replace(ResourceStringDecoder.Decode(1292), ResourceStringDecoder.Decode(4672));
-						EncryptedLicenseProvider.bfq(ref data, this.GetType(), true, null);
+						EncryptedLicenseProvider.SaveLicense(ref data, this.GetType(), true, null);
 					}
 				}
 				catch { }

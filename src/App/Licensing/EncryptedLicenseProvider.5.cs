@@ -145,9 +145,9 @@ namespace App.Licensing
 						// The name-to-case table is built lazily on first use and then shared by
 						// all later parses. Each name maps to a fixed case number, so adding a
 						// name needs both a table entry and a switch case.
-						if (KeyIndexTable.bnn == null)
+						if (KeyIndexTable.Indexes == null)
 						{
-							KeyIndexTable.bnn = new Dictionary<string, int>(72)
+							KeyIndexTable.Indexes = new Dictionary<string, int>(72)
 							{
 								{
 									ResourceStringDecoder.Decode(4384),
@@ -441,7 +441,7 @@ namespace App.Licensing
 						}
 						// Unknown names are skipped, so newer licenses with extra keys still
 						// parse.
-						if (!KeyIndexTable.bnn.TryGetValue(text2, out var value))
+						if (!KeyIndexTable.Indexes.TryGetValue(text2, out var value))
 						{
 							continue;
 						}

@@ -372,13 +372,13 @@ namespace App.Licensing
                 object lockObject = null;
                 try
                 {
-                    Monitor.Enter(lockObject = EncryptedLicenseProvider.bce, ref lockTaken);
+                    Monitor.Enter(lockObject = EncryptedLicenseProvider.MonitorLock, ref lockTaken);
                     // The stored date only moves forward. If the clock is set back from 10 May to
                     // 1 May, 10 May is kept and is the date compared with TrialEndDate below.
                     if (DateTime.Compare(DateTime.Now, licenseState.IssueDate) >= 0)
                     {
                         licenseState.IssueDate = DateTime.Now;
-                        EncryptedLicenseProvider.bfq(ref licenseState, checkType, true, null);
+                        EncryptedLicenseProvider.SaveLicense(ref licenseState, checkType, true, null);
                     }
                     if (licenseState.IssueDate >= license.TrialEndDate)
                     {

@@ -37,9 +37,9 @@ namespace App.Licensing
 
 
 
-                    // Both timer checks take the shared bce lock, so trial and usage updates to
+                    // Both timer checks take the shared MonitorLock, so trial and usage updates to
                     // the licence state never interleave.
-                    System.Threading.Monitor.Enter(lockObject = EncryptedLicenseProvider.bce, ref lockTaken);
+                    System.Threading.Monitor.Enter(lockObject = EncryptedLicenseProvider.MonitorLock, ref lockTaken);
 
 
                     previousCount = licenseState.LicenseVersion;
@@ -64,11 +64,11 @@ namespace App.Licensing
 
 
 
-                        // The host is told the new count before bfq is handed the updated state.
+                        // The host is told the new count before SaveLicense is handed the updated state.
                         LicenseRuntime.HostServices.GetInstance().ExpirationDays = licenseState.LicenseVersion;
 
 
-                        EncryptedLicenseProvider.bfq(ref licenseState, checkType, true, null);
+                        EncryptedLicenseProvider.SaveLicense(ref licenseState, checkType, true, null);
 
 
 
@@ -271,15 +271,15 @@ namespace App.Licensing
                 {
 
 
-                    System.Threading.Monitor.Enter(lockObject = EncryptedLicenseProvider.bce, ref lockTaken);
+                    System.Threading.Monitor.Enter(lockObject = EncryptedLicenseProvider.MonitorLock, ref lockTaken);
 
-                    // The count is raised before the host report and bfq, so both see the new
+                    // The count is raised before the host report and SaveLicense, so both see the new
                     // value.
                     state.LicenseType++;
 
                     LicenseRuntime.HostServices.GetInstance().GlobalTime = state.LicenseType;
 
-                    EncryptedLicenseProvider.bfq(ref state, targetType, true, null);
+                    EncryptedLicenseProvider.SaveLicense(ref state, targetType, true, null);
 
 
                     // Reaching the limit is enough here (>=), unlike the strict comparison in the

@@ -68,7 +68,7 @@ namespace App.Licensing
 
         internal static object SyncRoot = new object();
         static object syncLock = new object();
-        internal static object bce = new object();
+        internal static object MonitorLock = new object();
 
         internal static byte[] EntropyPrimary = new byte[32]; // placeholder key
         internal static byte[] EntropySecondary = new byte[16]; // placeholder IV
@@ -174,11 +174,11 @@ namespace App.Licensing
 
         /// <summary>
         /// Starts, once per process, the monitor of each evaluation switch that is on. They share
-        /// one counter, and the bce lock keeps their first ticks waiting until all are counted.
+        /// one counter, and MonitorLock keeps their first ticks waiting until all are counted.
         /// </summary>
         internal static void StartMonitors(ResourceDecryptor settings, LicenseData data, Type type)
         {
-            lock (bce)
+            lock (MonitorLock)
             {
                 ReminderCounters counters = new ReminderCounters();
                 if (settings.AutoRenew && ScheduledCheck.instance == null)
@@ -235,7 +235,7 @@ namespace App.Licensing
         /// Saves the record where the loaders read it: the registry, the stream beside the type's
         /// assembly and the common-data file. A milestone save also writes under KeyCache.
         /// </summary>
-        internal static void bfq(ref LicenseData boot_info, Type our_asm, bool milestone, string rp)
+        internal static void SaveLicense(ref LicenseData boot_info, Type our_asm, bool milestone, string rp)
         {
             string data = boot_info.Encrypt(EntropyPrimary, EntropySecondary);
             List<string> names = new List<string>();
@@ -405,7 +405,7 @@ namespace App.Licensing
         {
             private static class KeyIndexTable
             {
-                internal static Dictionary<string, int> bnn;
+                internal static Dictionary<string, int> Indexes;
             }
         }
 
