@@ -87,9 +87,9 @@ namespace App.Licensing
         {
             // The scan runs once per process. The flag is set before the work, so a failed scan is
             // not retried and later calls return the empty cache.
-            if (macLoaded2)
+            if (networkMacLoaded)
                 return cachedMacAddress;
-            macLoaded2 = true;
+            networkMacLoaded = true;
             cachedMacAddress = "";
 
             bool bFind = false;

@@ -76,7 +76,7 @@ namespace App.Licensing
 				client = new ActivationServiceClient(e);
 			}
 
-			public byte[] Activate2(byte[] e)
+			public byte[] Activate(byte[] e)
 			{
 				return ((ActivationServiceClient)client).Activate(e);
 			}
@@ -357,7 +357,7 @@ namespace App.Licensing
 					Array.Copy(productId.ToByteArray(), 0, array3, 17, 16);
 					Array.Copy(licenseData, 0, array3, 33, licenseData.Length);
 					ActivationProxy proxy = new ActivationProxy(serverUrl);
-					byte[] array4 = proxy.Activate2(array3);
+					byte[] array4 = proxy.Activate(array3);
 					if (array4 != null && array4.Length >= 8)
 					{
 						byte[] array5 = new byte[0];

@@ -380,9 +380,9 @@ namespace App.Licensing
         }
 
         [System.ComponentModel.LicenseProvider(typeof(EncryptedLicenseProvider))]
-        private class LicenseValidator2
+        private class LicensedComponent
         {
-            public LicenseValidator2()
+            public LicensedComponent()
             {
                 ValidateLicense();
             }
@@ -392,7 +392,7 @@ namespace App.Licensing
             /// named in the attribute on this class.
             /// </summary>
             private void ValidateLicense()
-            => System.ComponentModel.LicenseManager.Validate(typeof(LicenseValidator2));
+            => System.ComponentModel.LicenseManager.Validate(typeof(LicensedComponent));
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace App.Licensing
         static string macCache = "";
         static bool macLoaded;
         static string cachedMacAddress = "";
-        static bool macLoaded2;
+        static bool networkMacLoaded;
         static string adapterIdCache = "";
         static bool adapterIdLoaded;
         static string productIdCache = "";
@@ -220,7 +220,7 @@ namespace App.Licensing
         {
             try
             {
-                new LicenseValidator2();
+                new LicensedComponent();
             }
             catch (LicenseException)
             {

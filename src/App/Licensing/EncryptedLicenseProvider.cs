@@ -273,7 +273,7 @@ namespace App.Licensing
 
             ActivationProxy proxy = new ActivationProxy(boot_info.ContactName);
 
-            byte[] data = proxy.Activate2(full_data);
+            byte[] data = proxy.Activate(full_data);
             // A first byte of 1 is a rejection and is checked before decryption. An empty or null
             // reply is reported as Invalid instead.
             if (data != null && data.Length > 0 && data[0] == 1)
@@ -668,7 +668,7 @@ namespace App.Licensing
 
                 LoadAssemblyLicense(
                     ref f_boot_info,
-                    typeof(LicenseValidator2),
+                    typeof(LicensedComponent),
                     pid);
 
                 LoadCommonFileLicense(
@@ -753,7 +753,7 @@ namespace App.Licensing
 
                 SaveAssemblyLicense(
                     ref f_boot_info,
-                    typeof(LicenseValidator2),
+                    typeof(LicensedComponent),
                     false,
                     pid);
             }
