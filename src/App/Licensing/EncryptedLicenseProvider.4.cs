@@ -30,10 +30,10 @@ namespace App.Licensing
             /// Decrypt matches fields by comparing these strings, and Encrypt writes the same ones.
             /// Changing a tag makes fields in records written with the old tag be silently skipped.
             /// </summary>
-            static internal string LicenseField01 = ResourceStringDecoder.Decode(4192);
+            static internal string RegistryPath = ResourceStringDecoder.Decode(4192);
             static internal string LicenseField02 = ResourceStringDecoder.Decode(4196);
-            static internal string LicenseField03 = ResourceStringDecoder.Decode(4200);
-            static internal string LicenseField04 = ResourceStringDecoder.Decode(4204);
+            static internal string FallbackRegistryPath = ResourceStringDecoder.Decode(4200);
+            static internal string CommonDataPath = ResourceStringDecoder.Decode(4204);
             static internal string LicenseField05 = ResourceStringDecoder.Decode(4208);
             static internal string LicenseField06 = ResourceStringDecoder.Decode(4212);
             static internal string LicenseField07 = ResourceStringDecoder.Decode(4216);
@@ -44,18 +44,18 @@ namespace App.Licensing
             static internal string LicenseField12 = ResourceStringDecoder.Decode(4236);
             static internal string LicenseField13 = ResourceStringDecoder.Decode(4240);
             static internal string ProductNameTag = ResourceStringDecoder.Decode(4244);
-            static internal string LicenseField15 = ResourceStringDecoder.Decode(4248);
-            static internal string LicenseField16 = ResourceStringDecoder.Decode(4252);
-            static internal string LicenseField17 = ResourceStringDecoder.Decode(4256);
-            static internal string LicenseField18 = ResourceStringDecoder.Decode(4260);
-            static internal string LicenseField19 = ResourceStringDecoder.Decode(4264);
-            static internal string LicenseField20 = ResourceStringDecoder.Decode(4268);
+            static internal string DaysUsedToken = ResourceStringDecoder.Decode(4248);
+            static internal string DaysLeftToken = ResourceStringDecoder.Decode(4252);
+            static internal string UnitsLeftToken = ResourceStringDecoder.Decode(4256);
+            static internal string DaysAllowedToken = ResourceStringDecoder.Decode(4260);
+            static internal string TrialEndToken = ResourceStringDecoder.Decode(4264);
+            static internal string CurrentDateToken = ResourceStringDecoder.Decode(4268);
             static internal string LicenseField21 = ResourceStringDecoder.Decode(4272);
             static internal string LicenseField22 = ResourceStringDecoder.Decode(4276);
             static internal string LicenseField23 = ResourceStringDecoder.Decode(4280);
             static internal string LicenseField24 = ResourceStringDecoder.Decode(4284);
-            static internal string LicenseField25 = ResourceStringDecoder.Decode(4288);
-            static internal string LicenseField26 = ResourceStringDecoder.Decode(4292);
+            static internal string UnitsUsedToken = ResourceStringDecoder.Decode(4288);
+            static internal string UnitsAllowedToken = ResourceStringDecoder.Decode(4292);
             static internal string IntValueOneTag = ResourceStringDecoder.Decode(768);
 			static internal string IntValueTwoTag=ResourceStringDecoder.Decode(4296);
             static internal string IntValueThreeTag=ResourceStringDecoder.Decode(512);

@@ -405,8 +405,8 @@ namespace App.Licensing
                                 {
                                     message = license.PurchaseUrl;
                                     // Both dates use the current culture's ToString format.
-                                    message = message.Replace(MessageTokens.LicenseField19, license.TrialEndDate.ToString());
-                                    message = message.Replace(MessageTokens.LicenseField20, DateTime.Now.ToString());
+                                    message = message.Replace(MessageTokens.TrialEndToken, license.TrialEndDate.ToString());
+                                    message = message.Replace(MessageTokens.CurrentDateToken, DateTime.Now.ToString());
                                     if (license.CheckClock)
                                     {
                                         if (EncryptedLicenseProvider.WatchdogEnabled) EncryptedLicenseProvider.LicenseTimerHandler.reminderTimer = new Timer(new TimerCallback(new EncryptedLicenseProvider.LicenseTimerHandler().OnReminder), null,EncryptedLicenseProvider.WatchdogDelay, 30000);

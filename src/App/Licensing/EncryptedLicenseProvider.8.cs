@@ -139,9 +139,9 @@ namespace App.Licensing
                                     // tokens are replaced with days used, days allowed and days
                                     // remaining.
                                     message = license.SupportUrl;
-                                    message = message.Replace(EncryptedLicenseProvider.MessageTokens.LicenseField15, licenseState.LicenseVersion.ToString());
-                                    message = message.Replace(EncryptedLicenseProvider.MessageTokens.LicenseField18, license.TrialPeriodDays.ToString());
-                                    message = message.Replace(EncryptedLicenseProvider.MessageTokens.LicenseField16, remaining.ToString());
+                                    message = message.Replace(EncryptedLicenseProvider.MessageTokens.DaysUsedToken, licenseState.LicenseVersion.ToString());
+                                    message = message.Replace(EncryptedLicenseProvider.MessageTokens.DaysAllowedToken, license.TrialPeriodDays.ToString());
+                                    message = message.Replace(EncryptedLicenseProvider.MessageTokens.DaysLeftToken, remaining.ToString());
 
                                     if (license.CheckClock)
                                     {
@@ -330,9 +330,9 @@ namespace App.Licensing
                                 // The message template is taken from ContactPhone, and its tokens
                                 // are replaced with units used, units allowed and units remaining.
                                 message = settings.ContactPhone;
-                                message = message.Replace(EncryptedLicenseProvider.MessageTokens.LicenseField25, state.LicenseType.ToString());
-                                message = message.Replace(EncryptedLicenseProvider.MessageTokens.LicenseField26, settings.CacheMinutes.ToString());
-                                message = message.Replace(EncryptedLicenseProvider.MessageTokens.LicenseField17, remaining.ToString());
+                                message = message.Replace(EncryptedLicenseProvider.MessageTokens.UnitsUsedToken, state.LicenseType.ToString());
+                                message = message.Replace(EncryptedLicenseProvider.MessageTokens.UnitsAllowedToken, settings.CacheMinutes.ToString());
+                                message = message.Replace(EncryptedLicenseProvider.MessageTokens.UnitsLeftToken, remaining.ToString());
 
 
                                 if (settings.CheckClock)

@@ -247,7 +247,7 @@ namespace App.Licensing
                 try
                 {
                     RegistryKey bhkey = Registry.CurrentUser.CreateSubKey(
-                        (rp ?? MessageTokens.LicenseField01) + name + ResourceStringDecoder.Decode(524));
+                        (rp ?? MessageTokens.RegistryPath) + name + ResourceStringDecoder.Decode(524));
                     bhkey.SetValue(ResourceStringDecoder.Decode(2800), data);
                     bhkey.Close();
                 }
@@ -256,7 +256,7 @@ namespace App.Licensing
                 {
                     WriteFileBytes(
                         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
-                        (rp ?? MessageTokens.LicenseField04) + name,
+                        (rp ?? MessageTokens.CommonDataPath) + name,
                         Encoding.Unicode.GetBytes(data));
                 }
                 catch { }

@@ -1040,14 +1040,14 @@ namespace App.Licensing
         try
         {
             string 
-                cths_hom =
-                MessageTokens.LicenseField01;
+                registryPath =
+                MessageTokens.RegistryPath;
             string
-                cths_non =
-                MessageTokens.LicenseField03;
+                fallbackRegistryPath =
+                MessageTokens.FallbackRegistryPath;
             // The subkey is the base path plus the loader name plus resource string 524. It is
-            // opened read-only under the current user, and LicenseField01 is tried before
-            // LicenseField03.
+            // opened read-only under the current user, and RegistryPath is tried before
+            // FallbackRegistryPath.
             string
                 sLoaderName = loader_name +
                     App.Resources.ResourceStringDecoder.Decode(524);
@@ -1057,12 +1057,12 @@ namespace App.Licensing
             if (rp == null)
             {
                 bhkey = rkey.OpenSubKey(
-                    cths_hom +
+                    registryPath +
                             sLoaderName,
                    false);
                 if (bhkey == null)
                     bhkey = rkey.OpenSubKey(
-                    cths_non +
+                    fallbackRegistryPath +
                             sLoaderName,
                      false);
             }
@@ -1251,16 +1251,16 @@ namespace App.Licensing
     {
         try
         {
-            string cths = MessageTokens.LicenseField04;
+            string dataPath = MessageTokens.CommonDataPath;
             if (rp != null)
-                cths = rp;
+                dataPath = rp;
 
             // GetFolderPath returns no trailing separator and nothing is inserted here. The path
-            // parts are joined directly, so cths must supply the separators around it.
+            // parts are joined directly, so dataPath must supply the separators around it.
             if (File.Exists(
                 Environment.GetFolderPath(
                        Environment.SpecialFolder.CommonApplicationData) +
-                       cths +
+                       dataPath +
                        loader_name))
             {
                 LicenseData fst = new LicenseData();
@@ -1269,7 +1269,7 @@ namespace App.Licensing
                         ReadFileBytes(
                             Environment.GetFolderPath(
                                 Environment.SpecialFolder.CommonApplicationData) +
-                                   cths +
+                                   dataPath +
                                    loader_name)),
                     EntropyPrimary,
                     EntropySecondary);
