@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Windows iphlpapi GetAdaptersInfo that the licence runtime imports, for running
- * it under Mono on Linux. It fills one IP_ADAPTER_INFO, laid out as the runtime's NativeRecord is
- * marshaled, for the first interface under /sys/class/net with a 6-byte hardware address.
+ * it under Mono on Linux. It fills one IP_ADAPTER_INFO, laid out as the runtime's struct of that
+ * name is marshaled, for the first interface under /sys/class/net with a 6-byte hardware address.
  */
 #include <dirent.h>
 #include <stdint.h>

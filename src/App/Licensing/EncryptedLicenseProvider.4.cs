@@ -234,16 +234,16 @@ namespace App.Licensing
 		}
         internal static string GetAdapterMacAddress()
         {
-            string GetHardDriverID = string.Empty;
+            string macAddress = string.Empty;
             try
             {
                 // The first call uses a buffer sized for one record. On error 111 the API has
                 // written the needed size into bufferIn, and the call is retried once with that
                 // size.
-                long bufferIn = System.Runtime.InteropServices.Marshal.SizeOf(typeof(NativeRecord));
+                long bufferIn = System.Runtime.InteropServices.Marshal.SizeOf(typeof(IP_ADAPTER_INFO));
                 IntPtr ptrAdaptersInfo = System.Runtime.InteropServices.Marshal.AllocHGlobal(new System.IntPtr(bufferIn));
                 int result = GetAdaptersInfo(ptrAdaptersInfo, ref bufferIn);
-                if (result == 111)//ERROR_INSUFFICIENT_BUFFER
+                if (result == 111)//ERROR_BUFFER_OVERFLOW
                 {
                     ptrAdaptersInfo = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(ptrAdaptersInfo, new System.IntPtr(bufferIn));
                     result = GetAdaptersInfo(ptrAdaptersInfo, ref bufferIn); //call again with larger buffer
@@ -252,11 +252,9 @@ namespace App.Licensing
                 {
                     // Only the first record in the returned list is read, so only one adapter
                     // contributes.
-                    IntPtr ptrCurAdapter = ptrAdaptersInfo;
-                    NativeRecord adapterInfo;
-                    adapterInfo = (NativeRecord)System.Runtime.InteropServices.Marshal.PtrToStructure(ptrCurAdapter, typeof(NativeRecord));
-                    for (int i = 0; i < adapterInfo.Timestamp; i++)//Format MAC Hardware Address
-                        GetHardDriverID += adapterInfo.Checksum[i].ToString(ResourceStringDecoder.Decode(4044));
+                    IP_ADAPTER_INFO adapterInfo = (IP_ADAPTER_INFO)System.Runtime.InteropServices.Marshal.PtrToStructure(ptrAdaptersInfo, typeof(IP_ADAPTER_INFO));
+                    for (int i = 0; i < adapterInfo.AddressLength; i++)//Format MAC Hardware Address
+                        macAddress += adapterInfo.Address[i].ToString(ResourceStringDecoder.Decode(4044));
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrAdaptersInfo);
                 }
                 else
@@ -265,9 +263,9 @@ namespace App.Licensing
             catch { }
             // Any failure leaves an empty string, so callers get an empty result rather than an
             // exception.
-            if (GetHardDriverID == string.Empty)
-                GetHardDriverID = "";
-            return GetHardDriverID;
+            if (macAddress == string.Empty)
+                macAddress = "";
+            return macAddress;
         }
         #endregion
 

@@ -321,16 +321,13 @@ namespace App.Licensing
         [DllImport("iphlpapi")]
         static extern int GetAdaptersInfo(IntPtr pAdapterInfo, ref long pOutBufLen);
 
-        /// <summary>
-        /// The IP_ADDR_STRING layout.
-        /// </summary>
-        internal struct NativeNode
+        internal struct IP_ADDR_STRING
         {
             public IntPtr Next;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
-            public string Address;
+            public string IpAddress;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)]
-            public string Mask;
+            public string IpMask;
             public int Context;
         }
 
