@@ -346,32 +346,32 @@ namespace App.Licensing
 				}
 				try
 				{
-					byte[] array = BitConverter.GetBytes(licenseId);
+					byte[] idBytes = BitConverter.GetBytes(licenseId);
 					RandomNumberGenerator random = RandomNumberGenerator.Create();
-					byte[] array2 = new byte[8];
-					random.GetBytes(array2);
-					byte[] array3 = new byte[33 + licenseData.Length];
-					array3[0] = 1;
-					Array.Copy(array, 0, array3, 1, 8);
-					Array.Copy(array2, 0, array3, 9, 8);
-					Array.Copy(productId.ToByteArray(), 0, array3, 17, 16);
-					Array.Copy(licenseData, 0, array3, 33, licenseData.Length);
+					byte[] nonce = new byte[8];
+					random.GetBytes(nonce);
+					byte[] request = new byte[33 + licenseData.Length];
+					request[0] = 1;
+					Array.Copy(idBytes, 0, request, 1, 8);
+					Array.Copy(nonce, 0, request, 9, 8);
+					Array.Copy(productId.ToByteArray(), 0, request, 17, 16);
+					Array.Copy(licenseData, 0, request, 33, licenseData.Length);
 					ActivationProxy proxy = new ActivationProxy(serverUrl);
-					byte[] array4 = proxy.Activate(array3);
-					if (array4 != null && array4.Length >= 8)
+					byte[] response = proxy.Activate(request);
+					if (response != null && response.Length >= 8)
 					{
-						byte[] array5 = new byte[0];
+						byte[] decrypted = new byte[0];
 						SymmetricAlgorithm symmetricAlgorithm = ResourceStringDecoder.CreateCipher();
 						symmetricAlgorithm.Mode = CipherMode.CBC;
 						ICryptoTransform transform = symmetricAlgorithm.CreateDecryptor(EntropyPrimary, EntropySecondary);
 						MemoryStream memoryStream = new MemoryStream();
 						CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Write);
-						cryptoStream.Write(array4, 0, array4.Length);
+						cryptoStream.Write(response, 0, response.Length);
 						cryptoStream.FlushFinalBlock();
-						array5 = memoryStream.ToArray();
+						decrypted = memoryStream.ToArray();
 						memoryStream.Close();
 						cryptoStream.Close();
-						if (array5 != null && array5.Length == 8 && MatchBytesAt(array5, array2, 0, 0, 8))
+						if (decrypted != null && decrypted.Length == 8 && MatchBytesAt(decrypted, nonce, 0, 0, 8))
 						{
 							lastCheck = DateTime.Now;
 						}

@@ -19,16 +19,16 @@ namespace App.Licensing
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			internal static bool ValidateLicense(byte[] e)
 			{
-				int num;
+				int offset;
 				MemoryStream memoryStream;
 				BinaryReader binaryReader;
-				byte[] array;
-				byte[] bytes2;
+				byte[] signature;
+				byte[] payload;
 				SymmetricAlgorithm symmetricAlgorithm;
 				ICryptoTransform transform;
 				MemoryStream stream;
 				CryptoStream stream2;
-				byte[] array4;
+				byte[] keyData;
 				try
 				{
 					try
@@ -54,29 +54,29 @@ namespace App.Licensing
 								// padding. Without it, ToArray would miss the tail of the
 								// plaintext.
 								stream2.FlushFinalBlock();
-								array4 = stream.ToArray();
+								keyData = stream.ToArray();
 								stream.Close();
 								stream2.Close();
 								binaryReader2.Close();
 							}
 							Validator = new KeyHolder(1024);
-							num = 0;
-							// ReadPrefixedBytes advances num through array4, so the read order fixes which
+							offset = 0;
+							// ReadPrefixedBytes advances offset through keyData, so the read order fixes which
 							// number goes to which field. Reordering these lines reassigns every
 							// field after the change.
-							Validator.Modulus = new BigNumber(ReadPrefixedBytes(ref num, array4));
-							Validator.Exponent = new BigNumber(ReadPrefixedBytes(ref num, array4));
+							Validator.Modulus = new BigNumber(ReadPrefixedBytes(ref offset, keyData));
+							Validator.Exponent = new BigNumber(ReadPrefixedBytes(ref offset, keyData));
 							// The six extra numbers are read only when at least two bytes remain
 							// after the first two. This allows a key resource that holds just the
 							// first pair.
-							if (num < array4.Length - 1)
+							if (offset < keyData.Length - 1)
 							{
-								Validator.PrimeP = new BigNumber(ReadPrefixedBytes(ref num, array4));
-								Validator.PrimeQ = new BigNumber(ReadPrefixedBytes(ref num, array4));
-								Validator.ExponentP = new BigNumber(ReadPrefixedBytes(ref num, array4));
-								Validator.ExponentQ = new BigNumber(ReadPrefixedBytes(ref num, array4));
-								Validator.CrtCoefficient = new BigNumber(ReadPrefixedBytes(ref num, array4));
-								Validator.PrivateExponent = new BigNumber(ReadPrefixedBytes(ref num, array4));
+								Validator.PrimeP = new BigNumber(ReadPrefixedBytes(ref offset, keyData));
+								Validator.PrimeQ = new BigNumber(ReadPrefixedBytes(ref offset, keyData));
+								Validator.ExponentP = new BigNumber(ReadPrefixedBytes(ref offset, keyData));
+								Validator.ExponentQ = new BigNumber(ReadPrefixedBytes(ref offset, keyData));
+								Validator.CrtCoefficient = new BigNumber(ReadPrefixedBytes(ref offset, keyData));
+								Validator.PrivateExponent = new BigNumber(ReadPrefixedBytes(ref offset, keyData));
 							}
 						}
 					}
@@ -92,14 +92,14 @@ namespace App.Licensing
 					memoryStream = new MemoryStream(e);
 					binaryReader = new BinaryReader(memoryStream);
 					memoryStream.Position = 0L;
-					array = binaryReader.ReadBytes(binaryReader.ReadInt32());
+					signature = binaryReader.ReadBytes(binaryReader.ReadInt32());
 					// The blob is a 4-byte Int32 length N, then N signature bytes, then the
 					// payload. For example, with a 300-byte blob and N = 128, the payload is 300 -
 					// 4 - 128 = 168 bytes. A negative or oversized N throws, and the outer catch
 					// turns that into false.
-					bytes2 = binaryReader.ReadBytes((int)(memoryStream.Length - 4 - array.Length));
+					payload = binaryReader.ReadBytes((int)(memoryStream.Length - 4 - signature.Length));
 					binaryReader.Close();
-					if (EncryptedLicenseProvider.VerifySignature(Validator, bytes2, array))
+					if (EncryptedLicenseProvider.VerifySignature(Validator, payload, signature))
 					{
 						return true;
 					}
@@ -123,11 +123,11 @@ namespace App.Licensing
 					MemoryStream input = new MemoryStream(e);
 					BinaryReader binaryReader = new BinaryReader(input);
 					input.Position = 0L;
-					byte[] array = binaryReader.ReadBytes(binaryReader.ReadInt32());
-					byte[] array2 = binaryReader.ReadBytes((int)(input.Length - 4 - array.Length));
+					byte[] signature = binaryReader.ReadBytes(binaryReader.ReadInt32());
+					byte[] payload = binaryReader.ReadBytes((int)(input.Length - 4 - signature.Length));
 					binaryReader.Close();
 					// The payload is UTF-16LE text of the form key|value|key|value.
-					string text = Encoding.Unicode.GetString(array2, 0, array2.Length);
+					string text = Encoding.Unicode.GetString(payload, 0, payload.Length);
 					// Only these two collections are reset. Scalar settings whose key is missing
 					// from this payload keep the values from an earlier parse.
 					Errors.Clear();
@@ -137,8 +137,8 @@ namespace App.Licensing
 					// which gives 1 pair.
 					for (int i = 0; i < text.Split(new char[1] { '|' }).Length / 2; i++)
 					{
-						string text2;
-						if ((text2 = text.Split(new char[1] { '|' })[i * 2]) == null)
+						string name;
+						if ((name = text.Split(new char[1] { '|' })[i * 2]) == null)
 						{
 							continue;
 						}
@@ -441,7 +441,7 @@ namespace App.Licensing
 						}
 						// Unknown names are skipped, so newer licenses with extra keys still
 						// parse.
-						if (!KeyIndexTable.Indexes.TryGetValue(text2, out var value))
+						if (!KeyIndexTable.Indexes.TryGetValue(name, out var value))
 						{
 							continue;
 						}
@@ -668,10 +668,10 @@ namespace App.Licensing
 							// it. They are split again and added to Properties after the same
 							// substitution on both key and value. An unpaired trailing item is
 							// dropped.
-							string[] array3 = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]).Split(new char[1] { '|' });
-							for (int j = 0; j < array3.Length / 2; j++)
+							string[] pairs = DecodeBase64Text(text.Split(new char[1] { '|' })[i * 2 + 1]).Split(new char[1] { '|' });
+							for (int j = 0; j < pairs.Length / 2; j++)
 							{
-								Properties.Add(array3[j * 2].Replace(ResourceStringDecoder.Decode(4672), ResourceStringDecoder.Decode(1292)), array3[j * 2 + 1].Replace(ResourceStringDecoder.Decode(4672), ResourceStringDecoder.Decode(1292)));
+								Properties.Add(pairs[j * 2].Replace(ResourceStringDecoder.Decode(4672), ResourceStringDecoder.Decode(1292)), pairs[j * 2 + 1].Replace(ResourceStringDecoder.Decode(4672), ResourceStringDecoder.Decode(1292)));
 							}
 							continue;
 						}
