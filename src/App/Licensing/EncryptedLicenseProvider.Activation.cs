@@ -309,7 +309,7 @@ namespace App.Licensing
 				{
 					try
 					{
-						timer.Change(-1, -1);
+						timer.Change(Timeout.Infinite, Timeout.Infinite);
 						timer.Dispose();
 						timer = null;
 					}
@@ -322,7 +322,7 @@ namespace App.Licensing
 
 			internal void CheckLicense(object e)
 			{
-				if ((DateTime.Now - lastCheck).TotalSeconds > (double)checkIntervalSeconds)
+				if ((DateTime.Now - lastCheck).TotalSeconds > checkIntervalSeconds)
 				{
 					if (HostServices.GetInstance().isLicensed)
 					{
@@ -561,7 +561,7 @@ namespace App.Licensing
 				{
 					try
 					{
-						timer.Change(-1, -1);
+						timer.Change(Timeout.Infinite, Timeout.Infinite);
 						timer.Dispose();
 						timer = null;
 					}
@@ -583,7 +583,7 @@ namespace App.Licensing
 							iChannel = (IChannel)channel;
 							if (iChannel.State != CommunicationState.Faulted)
 							{
-								((ICommunicationObject)iChannel).Close();
+								iChannel.Close();
 							}
 							else
 							{

@@ -94,8 +94,7 @@ namespace App.Licensing {
     /// </summary>
     internal static uint TryWriteToShare(string path, string streamName, string data) {
       try {
-        uint written = WriteToShare(data, path, streamName);
-        return written;
+        return WriteToShare(data, path, streamName);
       } catch {
         return 0;
       }

@@ -634,7 +634,7 @@ namespace App.Licensing
             /// </summary>
             private static byte[] ReadPrefixedBytes(ref int offset, byte[] buffer)
             {
-                byte[] r = new byte[(int)buffer[offset]];
+                byte[] r = new byte[buffer[offset]];
                 Array.Copy(buffer, offset + 1, r, 0, r.Length);
                 offset = offset + 1 + r.Length;
                 return r;

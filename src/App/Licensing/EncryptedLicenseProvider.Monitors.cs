@@ -90,17 +90,16 @@ namespace App.Licensing
                         // grace period keeps running.
                         if (response != null && response.Length >= 8)
                         {
-                            byte[] signed = response;
-                            if (ResourceDecryptor.ValidateLicense(signed))
+                            if (ResourceDecryptor.ValidateLicense(response))
                             {
-                                MemoryStream stream = new MemoryStream(signed);
+                                MemoryStream stream = new MemoryStream(response);
                                 BinaryReader reader = new BinaryReader(stream);
                                 stream.Position = 0L;
                                 byte[] signature = reader.ReadBytes(reader.ReadInt32());
                                 // The reply is an Int32 length, that many signature bytes, then
                                 // the payload. For a 200-byte reply with a length of 64, the
                                 // payload is 200 - 4 - 64 = 132 bytes.
-                                byte[] payload = reader.ReadBytes((int)(stream.Length - 4L -(long)signature.Length));
+                                byte[] payload = reader.ReadBytes((int)(stream.Length - 4L - signature.Length));
                                 reader.Close();
                                 // lastCheck only advances when the payload echoes this call's
                                 // fresh nonce and the product id, so an old or foreign signed
@@ -132,7 +131,7 @@ namespace App.Licensing
                 }
                 // Runs on every call, even with no channel. With an interval of 3600 and a last
                 // success 3700 seconds ago, this block fires.
-                if ((DateTime.Now - lastCheck).TotalSeconds > (double)checkIntervalSeconds)
+                if ((DateTime.Now - lastCheck).TotalSeconds > checkIntervalSeconds)
                 {
                     if (LicenseRuntime.HostServices.GetInstance().isLicensed)
                         LicenseRuntime.HostServices.GetInstance().LicenseState = LicenseRuntime.LicenseResult.ServerUnreachable;

@@ -234,7 +234,7 @@ namespace App.Licensing
             RandomNumberGenerator rnd = RandomNumberGenerator.Create();
             byte[] r = new byte[8];
             rnd.GetBytes(r);
-            ulong new_counter = (ulong)BitConverter.ToUInt64(r, 0);
+            ulong new_counter = BitConverter.ToUInt64(r, 0);
             
             byte[] machineKey = Encoding.Unicode.GetBytes(BuildAlternateLicenseKey(true, true, true, true, true, true, true));
 
@@ -424,7 +424,7 @@ namespace App.Licensing
     {
         try
         {
-            ChannelSession.ValidateAll((object)true);
+            ChannelSession.ValidateAll(true);
         }
         catch { }
     }
@@ -445,7 +445,7 @@ namespace App.Licensing
             RandomNumberGenerator rnd = RandomNumberGenerator.Create();
             byte[] r = new byte[8];
             rnd.GetBytes(r);
-            ulong new_counter = (ulong)BitConverter.ToUInt64(r, 0);
+            ulong new_counter = BitConverter.ToUInt64(r, 0);
             
             byte[] machineKey = Encoding.Unicode.GetBytes(BuildAlternateLicenseKey(true, true, true, true, true, true, true));
 
@@ -522,11 +522,10 @@ namespace App.Licensing
             #region data
             // This reply is not decrypted here. ResourceDecryptor.ValidateLicense checks the raw
             // bytes, then the same layout as in ValidateRemoteLicense is read.
-            byte[] decrypted_data = data;
-            if (ResourceDecryptor.ValidateLicense(decrypted_data))
+            if (ResourceDecryptor.ValidateLicense(data))
             {
                 MemoryStream stm = new MemoryStream(
-                    decrypted_data);
+                    data);
                 BinaryReader br = new BinaryReader(
                     stm);
                 stm.Position = 0;
