@@ -129,8 +129,8 @@ namespace App.Licensing
 			[return: XmlElement(DataType = "base64Binary")]
 			public byte[] Activate([XmlElement(DataType = "base64Binary")] byte[] license)
 			{
-				object[] array = Invoke(ResourceStringDecoder.Decode(4676), new object[1] { license });
-				return (byte[])array[0];
+				object[] results = Invoke(ResourceStringDecoder.Decode(4676), new object[1] { license });
+				return (byte[])results[0];
 			}
 
 			public IAsyncResult BeginActivate(byte[] e, AsyncCallback x, object y)
@@ -140,8 +140,8 @@ namespace App.Licensing
 
 			public byte[] EndActivate(IAsyncResult e)
 			{
-				object[] array = EndInvoke(e);
-				return (byte[])array[0];
+				object[] results = EndInvoke(e);
+				return (byte[])results[0];
 			}
 
 			public void ActivateAsync(byte[] e)
